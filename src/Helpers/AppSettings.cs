@@ -23,7 +23,7 @@ public class AppSettings {
     private const string BypassSSLValidationKeyName = nameof(BypassSSLValidation);
     private const string DisableFreeSpaceCheckKeyName = nameof(DisableFreeSpaceCheck);
 
-    private const string ServersKeyName = nameof(Servers);
+    private const string ServersKeyName = "Servers";
     private const string ThemeKeyName = nameof(Theme);
     private const string LanguageKeyName = nameof(Language);
     private const string StartAddedTorrentsKeyName = nameof(StartAddedTorrents);

@@ -6,6 +6,7 @@ using Transmission.API.Models;
 using Transmission.Manager.Helpers;
 using Transmission.Manager.Models;
 using Transmission.Manager.Resources.Strings;
+using FilterMode = Transmission.Manager.Models.FilterMode;
 
 namespace Transmission.Manager.ViewModel;
 
@@ -676,9 +677,9 @@ public class TorrentClient
         return StatisticsChunk;
     }
 
-    public void SetSessionSettings(SessionSettings settings)
+    public async Task<bool> SetSessionSettings(SessionSettings settings)
     {
-        Client?.SetSessionSettings(settings);
+        return Client != null && await Client.SetSessionSettings(settings);
     }
 
     public async Task<bool> StartAllTorrents()

@@ -70,7 +70,7 @@ namespace Transmission.Manager.ViewModel
             // Adds one entry per tracker stat, in the order the service sent them.
             foreach (TorrentTrackerStats t in Torrent.TrackerStats)
             {
-                TrackerCompact tracker = new(t.Tier, t.Host, t.LastAnnounceTime, t.LastAnnounceResult, t.LastAnnouncePeerCount, t.LastAnnounceTime, t.LastScrapeTime, t.LastScrapeResult, t.SeederCount, t.LeecherCount, t.DownloadCount);
+                TrackerCompact tracker = new(t.Tier, t.Host, t.LastAnnounceTime, t.LastAnnounceResult, t.LastAnnouncePeerCount, t.NextAnnounceTime, t.LastScrapeTime, t.LastScrapeResult, t.SeederCount, t.LeecherCount, t.DownloadCount);
                 trackers.Add(tracker);
             }
             return trackers;

@@ -3,7 +3,6 @@ using Plugin.LocalNotification;
 using Transmission.Manager.Common;
 using Transmission.Manager.Models;
 using Transmission.Manager.Resources.Strings;
-using static Transmission.Manager.Common.Data;
 
 namespace Transmission.Manager.Views
 {

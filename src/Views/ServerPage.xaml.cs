@@ -23,7 +23,7 @@ public partial class ServerPage : ContentPage
             if (await tc.GetServerConnectivity())
                 return "";
             else
-                return Resources.Strings.Resources.AConnectionWithTheServerCouldNotBeEstablished;
+                return Transmission.Manager.Resources.Strings.Resources.AConnectionWithTheServerCouldNotBeEstablished;
         }
         catch (Exception e)
         {
@@ -101,7 +101,7 @@ public partial class ServerPage : ContentPage
 
     private async void DeleteButton_Clicked(object sender, EventArgs e)
     {
-        if (await this.DisplayAlert(Resources.Strings.Resources.Confirmation, Resources.Strings.Resources.WouldYouLikeToDeleteThisServer, Resources.Strings.Resources.Yes, Resources.Strings.Resources.No))
+        if (await this.DisplayAlert(Transmission.Manager.Resources.Strings.Resources.Confirmation, Transmission.Manager.Resources.Strings.Resources.WouldYouLikeToDeleteThisServer, Transmission.Manager.Resources.Strings.Resources.Yes, Transmission.Manager.Resources.Strings.Resources.No))
         {
             // Servers are deleted by name.
             _settings.ServerDelete(_server.Name);

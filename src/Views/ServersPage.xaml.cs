@@ -90,10 +90,10 @@ public partial class ServersPage : ContentPage
             if (server != null)
             {
                 if (await DisplayAlert(
-                    Resources.Strings.Resources.Confirmation,
-                    Resources.Strings.Resources.WouldYouLikeToDeleteThisServer + "\n" + server.Name,
-                    Resources.Strings.Resources.Yes,
-                    Resources.Strings.Resources.No)
+                    Transmission.Manager.Resources.Strings.Resources.Confirmation,
+                    Transmission.Manager.Resources.Strings.Resources.WouldYouLikeToDeleteThisServer + "\n" + server.Name,
+                    Transmission.Manager.Resources.Strings.Resources.Yes,
+                    Transmission.Manager.Resources.Strings.Resources.No)
                 )
                 {
                     // Deletion is keyed by name, so any other server sharing that name may be

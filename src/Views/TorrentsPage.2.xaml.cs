@@ -51,9 +51,9 @@ public partial class TorrentsPage : ContentPage
                 if (App.Client != null)
                 {
                     var index = App.Client.Torrents.IndexOf(torrent);
-                    // The Queued status is shown before the server call completes, so the list
+                    // The queued-to-download status is shown before the server call completes, so the list
                     // updates at once even if StartTorrent later fails.
-                    App.Client.Torrents[index].Status = TorrentStatus.Queued;
+                    App.Client.Torrents[index].Status = (int)TorrentStatus.QueuedToDownload;
                 }
 
             }
@@ -79,7 +79,7 @@ public partial class TorrentsPage : ContentPage
                 torrent.IsSelected = false;
                 var index = App.Client.Torrents.IndexOf(torrent);
                 // The Stopped status is shown optimistically, ahead of the server's reply.
-                App.Client.Torrents[index].Status = TorrentStatus.Stopped;
+                App.Client.Torrents[index].Status = (int)TorrentStatus.Stopped;
             }
             
             await App.Client.StopTorrent(ids.ToArray());

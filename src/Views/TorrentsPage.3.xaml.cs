@@ -1,3 +1,5 @@
+using System.Xml.Linq;
+using Microsoft.Maui.Controls.Internals;
 using Transmission.Manager.Common;
 using AppResources = Transmission.Manager.Resources.Strings.Resources;
 
@@ -6,6 +8,28 @@ namespace Transmission.Manager.Views;
 public partial class TorrentsPage : ContentPage
 {
     private const string IconFontFamily = "SegoeFluentIcons";
+
+    private TorrentsPage @this;
+    private Label LabelMessage;
+    private StackLayout StackLayoutNoTorrents;
+    private Picker SortPicker;
+    private ImageButton SortOrderButton;
+    private Picker FilterPicker;
+    private StackLayout SortAndFilterStackLayout;
+    private SearchBar SearchBar;
+    private ImageButton SelectionModeButton;
+    private ImageButton MarkAllAppBarButton;
+    private ImageButton ResumeAppBarButton;
+    private ImageButton PauseAppBarButton;
+    private ImageButton DeleteAppBarButton;
+    private ImageButton StartTorrentsButton;
+    private ImageButton PauseTorrentsButton;
+    private ImageButton AddTorrentButton;
+    private ImageButton SpeedLimitButton;
+    private StackLayout GlobalButtons;
+    private StackLayout StackLayoutPanel;
+    private DataTemplate TorrentTemplate;
+    private ListView TorrentsList;
 
     /// <summary>
     /// Builds the page in code and assigns the named fields. Bindings such as DownloadSpeed and
@@ -152,8 +176,14 @@ public partial class TorrentsPage : ContentPage
             HasUnevenRows = true,
             SelectionMode = ListViewSelectionMode.None,
             IsVisible = false,
-            ItemTemplate = TorrentTemplate
+            ItemTemplate = TorrentTemplate,
+            IsPullToRefreshEnabled = true
         };
+        TorrentsList.RefreshCommand = new Command(async () =>
+        {
+            await App.Client.RefreshTorrents();
+            TorrentsList.IsRefreshing = false;
+        });
         TorrentsList.ItemTapped += TorrentsList_ItemTapped;
 
         Content = new StackLayout
@@ -193,5 +223,37 @@ public partial class TorrentsPage : ContentPage
 
         button.Clicked += clicked;
         return button;
+    }
+
+    /// <summary>
+    /// Builds the list rows from the DataTemplate in TorrentsPage.xaml. The XAML is read once into the page, as
+    /// its own XAML would be, so that the row's handlers, converters and x:Reference find the page's; the page
+    /// and list elements' own attributes stay behind, since the page binds its list in code.
+    /// </summary>
+    private sealed class TorrentTemplateLoader
+    {
+        internal TorrentsPage root;
+        private DataTemplate template;
+
+        internal object LoadDataTemplate()
+        {
+            if (template == null)
+            {
+                using var stream = typeof(TorrentsPage).Assembly.GetManifestResourceStream("TorrentsPage.template");
+                var page = XDocument.Load(stream).Root;
+                page.Attributes().Where(a => !a.IsNamespaceDeclaration).Remove();
+                page.Elements().First(e => e.Name.LocalName == nameof(ListView)).Attributes().Remove();
+
+                var content = root.Content;
+                typeof(Microsoft.Maui.Controls.Xaml.Extensions).Assembly.GetType("Microsoft.Maui.Controls.Xaml.XamlLoader")
+                    .GetMethod("Load", [typeof(object), typeof(string), typeof(System.Reflection.Assembly), typeof(bool)])
+                    .Invoke(null, [root, page.ToString(), typeof(TorrentsPage).Assembly, false]);
+                template = ((ListView)root.Content).ItemTemplate;
+                root.Content = content;
+                NameScope.GetNameScope(root).RegisterName(nameof(MarkAllAppBarButton), root.MarkAllAppBarButton);
+            }
+
+            return template.CreateContent();
+        }
     }
 }

@@ -4,8 +4,6 @@ using Common;
 
 using Models;
 
-using Services;
-
 
 using Resources.Strings;
 
@@ -19,8 +17,8 @@ public partial class TorrentsPage : ContentPage, IQueryAttributable
     public void ApplyQueryAttributes(IDictionary<string, object> query)
     {
         // Only fill an empty search box, so text the user already typed is never overwritten.
-        if (string.IsNullOrEmpty(SearchHandler.Query))
-            SearchHandler.Query = query.ContainsKey("searchQuery") ? (string)query["searchQuery"] : string.Empty;
+        if (string.IsNullOrEmpty(SearchBar.Text))
+            SearchBar.Text = query.ContainsKey("searchQuery") ? (string)query["searchQuery"] : string.Empty;
     }
 
 }

@@ -10,6 +10,7 @@ using Transmission.API.Models;
 using Transmission.Manager.Helpers;
 using Transmission.Manager.Models;
 using Strings = Transmission.Manager.Resources.Strings;
+using FilterMode = Transmission.Manager.Models.FilterMode;
 
 namespace Transmission.Manager.Views
 {
@@ -24,6 +25,13 @@ namespace Transmission.Manager.Views
         /// initial selection does not write settings or send refresh requests.
         /// </summary>
         private readonly bool _isLoading = true;
+
+        // What the file picker offers on each platform: .torrent files.
+        private static readonly string[] FileTypeIos = ["org.bittorrent.torrent"];
+        private static readonly string[] FileTypeAndroid = ["application/x-bittorrent"];
+        private static readonly string[] FileTypeWinUI = [".torrent"];
+        private static readonly string[] FileTypeTizen = ["*/*"];
+        private static readonly string[] FileTypeMacOS = ["torrent"];
 
         public TorrentsPage()
         {
@@ -117,10 +125,8 @@ namespace Transmission.Manager.Views
                     if (App.Client.ClientIsActive() == false || App.ServerChanged)
                     {
                         App.Client.ClearTorrents();
-                        // Empty arguments are passed for every connection field; SetupServer is
-                        // expected to supply the values itself, so this line only resets the
-                        // connection.
-                        App.Client.SetupServer(username: "", password: "", address: "", port: "", rpc: "");
+                        // With no arguments SetupServer connects to the saved active server.
+                        App.Client.SetupServer();
                         App.ServerChanged = false;
 
                         if (_isTimerOn)
@@ -627,7 +633,7 @@ namespace Transmission.Manager.Views
                         int[] torrentIds = [torrent.Id];
                         // deleteLocalData: true removes the downloaded files on the server as well
                         // as the torrent entry.
-                        var removeResult = await App.Client.TorrentRemove(torrentIds, deleteLocalData: true);
+                        var removeResult = await App.Client.TorrentRemove(torrentIds, deleteData: true);
                         if (removeResult)
                         {
                             // Looks the item up by Id instead of using the tapped instance,

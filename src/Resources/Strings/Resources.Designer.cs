@@ -590,6 +590,12 @@ namespace Transmission.Manager.Resources.Strings {
             }
         }
         
+        internal static string NoFiles {
+            get {
+                return ResourceManager.GetString("NoFiles", resourceCulture);
+            }
+        }
+        
         internal static string None {
             get {
                 return ResourceManager.GetString("None", resourceCulture);
@@ -713,6 +719,12 @@ namespace Transmission.Manager.Resources.Strings {
         internal static string PreferEncryption {
             get {
                 return ResourceManager.GetString("PreferEncryption", resourceCulture);
+            }
+        }
+        
+        internal static string Priorities {
+            get {
+                return ResourceManager.GetString("Priorities", resourceCulture);
             }
         }
         

@@ -1,0 +1,10 @@
+global using System.Globalization;
+global using Microsoft.Maui;
+global using Microsoft.Maui.ApplicationModel;
+global using Microsoft.Maui.ApplicationModel.Communication;
+global using Microsoft.Maui.Controls;
+global using Microsoft.Maui.Controls.Hosting;
+global using Microsoft.Maui.Devices;
+global using Microsoft.Maui.Graphics;
+global using Microsoft.Maui.Hosting;
+global using Microsoft.Maui.Storage;

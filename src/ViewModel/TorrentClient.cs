@@ -32,6 +32,12 @@ public class TorrentClient
 
     public SessionInfoCompact SessionInfoCompact = new();
 
+    /// <summary>
+    /// The sort key is the Torrent property named like the SortMode, in any case ("uploadRatio" is UploadRatio).
+    /// </summary>
+    private const System.Reflection.BindingFlags SortPropertyFlags =
+        System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance;
+
     private SortMode SortingMode { get; set; }
     private bool SortOrderReverse { get; set; }
     public int UpdateInterval { get; set; }
@@ -234,19 +240,19 @@ public class TorrentClient
                             if (!SortOrderReverse)
                             {
                                 // The sort key is read by reflection, using the property whose
-                                // name equals the enum value's name. A SortMode with no matching
+                                // name equals the enum value's name, in any case. A SortMode with no matching
                                 // property on Torrent yields null for every item, so the order is
                                 // left unchanged. Renaming either side silently breaks sorting.
                                 torrents =
                                     allTorrentsObjects.Torrents.OrderBy(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents =
                                     allTorrentsObjects.Torrents.OrderByDescending(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
 
@@ -256,14 +262,14 @@ public class TorrentClient
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Status == 0 || x.Status == 4).OrderBy(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Status == 0 || x.Status == 4).OrderByDescending(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
 
@@ -273,14 +279,14 @@ public class TorrentClient
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Status == 4).OrderBy(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Status == 4).OrderByDescending(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
 
@@ -290,14 +296,14 @@ public class TorrentClient
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Status == 6).OrderBy(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Status == 6).OrderByDescending(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
 
@@ -307,14 +313,14 @@ public class TorrentClient
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Status == 0).OrderBy(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Status == 0).OrderByDescending(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
 
@@ -324,14 +330,14 @@ public class TorrentClient
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.IsFinished).OrderBy(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.IsFinished).OrderByDescending(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
 
@@ -341,14 +347,14 @@ public class TorrentClient
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Error != 0).OrderBy(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
                                         .Where(x => x.Error != 0).OrderByDescending(x =>
-                                            x.GetType().GetProperty(SortingMode.ToString())?.GetValue(x, null))
+                                            x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
 
@@ -385,7 +391,7 @@ public class TorrentClient
         var result = false;
         if (Client != null)
         {
-            await Client.TorrentStop(ids);
+            result = await Client.TorrentStop(ids);
 
             if (result)
             {
@@ -402,7 +408,7 @@ public class TorrentClient
         var result = false;
         if (Client != null)
         {
-            await Client.TorrentStart(ids);
+            result = await Client.TorrentStart(ids);
 
             if (result)
             {

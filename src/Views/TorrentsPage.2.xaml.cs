@@ -29,10 +29,8 @@ public partial class TorrentsPage : ContentPage
 
     private void MarkAllAppBarButton_Clicked(object sender, EventArgs e)
     {
-        // Despite the button's name, this flips each torrent's IsSelected flag rather than setting
-        // it, so a partial selection becomes its complement instead of everything. ToList
-        // snapshots the collection before the flags change.
-        App.Client?.Torrents.ToList().ForEach(t => t.IsSelected = !t.IsSelected);
+        // Marks every torrent. ToList snapshots the collection before the flags change.
+        App.Client?.Torrents.ToList().ForEach(t => t.IsSelected = true);
     }
 
     private async void ResumeAppBarButton_Clicked(object sender, EventArgs e)

@@ -88,7 +88,7 @@ public partial class SettingsPage : ContentPage
                     Application.Current.UserAppTheme = AppTheme.Unspecified;
                     break;
                 default:
-                    DarkRadioButton.IsChecked = true;
+                    DefaultRadioButton.IsChecked = true;
                     Application.Current.UserAppTheme = AppTheme.Unspecified;
                     break;
             }

@@ -224,7 +224,7 @@ public sealed class Host
         _names.Clear();
         foreach (var field in page?.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) ?? [])
             if (field.GetValue(page) is Element e && e != page) _names.TryAdd(e, field.Name);
-        sb.AppendLine($"== {page?.Title} ({page?.GetType().Name})");
+        sb.AppendLine($"== {page?.Title} ({page?.GetType().Name}, theme {App.RequestedTheme})");
         foreach (var item in page?.ToolbarItems ?? [])
             sb.AppendLine($"  [toolbar] {item.Text}");
         if (page is ContentPage cp && cp.Content != null) Describe(cp.Content, sb, "  ");

@@ -1,5 +1,6 @@
 using Headless;
 using Microsoft.Maui.Storage;
+using Plugin.LocalNotification;
 using Transmission.API;
 using Transmission.API.Models;
 using Transmission.Manager;
@@ -42,6 +43,16 @@ public static class Daemon
         return torrent;
     }
 
+    /// <summary>Adds a .torrent to the daemon (paused unless told) and returns its id.</summary>
+    public static int Add(string torrentPath, bool paused = true) =>
+        Task.Run(() => Rpc.AddTorrent(new NewTorrent { Metainfo = Convert.ToBase64String(File.ReadAllBytes(torrentPath)), Paused = paused })).Result!.ID;
+
+    public static Torrent Get(int id) => Torrents().Single(t => t.Id == id);
+
+    public static SessionInfo Session() => Task.Run(() => Rpc.GetSession()).Result!;
+
+    public static void SetSession(SessionSettings settings) => Task.Run(() => Rpc.SetSessionSettings(settings)).Wait();
+
     public static string Magnet(string name) =>
         "magnet:?xt=urn:btih:" + Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(name))) + "&dn=" + name;
 }
@@ -51,6 +62,7 @@ public static class TestApp
 {
     public static Host Start(bool withServer = true, Action<AppSettings>? settings = null)
     {
+        LocalNotificationCenter.Current.Shown.Clear();
         var preferences = Path.Combine(Path.GetTempPath(), "tm-prefs-" + Guid.NewGuid() + ".json");
         EssentialsHooks.Set(typeof(Preferences), "SetDefault", new JsonPreferences(preferences));
         var appSettings = new AppSettings();
@@ -61,4 +73,16 @@ public static class TestApp
     }
 
     public static T Page<T>(this Host host) where T : Page => (T)host.CurrentPage!;
+
+    /// <summary>Runs the app until the condition holds (replies arrive, the timer ticks), at most 15 s.</summary>
+    public static bool Until(this Host host, Func<bool> condition)
+    {
+        host.Loop.RunUntil(condition, 15000);
+        host.Settle();
+        return condition();
+    }
+
+    /// <summary>The texts of the torrents list's rows, as the screen shows them.</summary>
+    public static string[] Rows(this Host host) =>
+        host.Screen().Split('\n').Where(l => l.StartsWith("    ") && l.Contains(": ")).Select(l => l.Trim()).ToArray();
 }

@@ -24,6 +24,7 @@ public sealed class Host
     public Dialogs Dialogs { get; } = new();
     public HostEmail Email { get; } = new();
     public HostFilePicker FilePicker { get; } = new();
+    public string PreferencesPath { get; }
     private readonly MauiContext _context;
 
     /// <summary>
@@ -32,6 +33,7 @@ public sealed class Host
     /// </summary>
     public Host(Func<MauiApp> createApp, string preferencesPath)
     {
+        PreferencesPath = preferencesPath;
         Loop = new UiLoop();
         DispatcherProvider.SetCurrent(Loop);
         EssentialsHooks.Set(typeof(Preferences), "SetDefault", new JsonPreferences(preferencesPath));

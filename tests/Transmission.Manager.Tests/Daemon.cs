@@ -18,7 +18,7 @@ public static class Daemon
 {
     public static int Port => int.Parse(Environment.GetEnvironmentVariable("TM_DAEMON_PORT") ?? "9191");
     public static string Dir => Environment.GetEnvironmentVariable("TM_DAEMON_DIR") ?? "/tmp/tm-daemon";
-    public static string Downloads => Path.Combine(Dir, "downloads");
+    public static string Downloads => Session().DownloadDirectory;
     public static Client Rpc => new($"http://127.0.0.1:{Port}/transmission/rpc", "", "", false);
 
     public static Torrent[] Torrents() => Task.Run(() => Rpc.GetTorrents(TorrentFields.ALL_FIELDS, [])).Result!.Torrents;
@@ -60,14 +60,17 @@ public static class Daemon
 /// <summary>Starts the app on the headless host, with a saved active server for the daemon unless told not to.</summary>
 public static class TestApp
 {
-    public static Host Start(bool withServer = true, Action<AppSettings>? settings = null)
+    public static Host Start(bool withServer = true, Action<AppSettings>? settings = null, string? preferences = null)
     {
         LocalNotificationCenter.Current.Shown.Clear();
-        var preferences = Path.Combine(Path.GetTempPath(), "tm-prefs-" + Guid.NewGuid() + ".json");
+        if (preferences != null)
+            return new Host(MauiProgram.CreateMauiApp, preferences);
+        preferences = Path.Combine(Path.GetTempPath(), "tm-prefs-" + Guid.NewGuid() + ".json");
         EssentialsHooks.Set(typeof(Preferences), "SetDefault", new JsonPreferences(preferences));
         var appSettings = new AppSettings();
         if (withServer)
             appSettings.ServerSet(new Server { Name = "local", Address = "127.0.0.1", Port = Daemon.Port, Active = true });
+        appSettings.UpdateInterval = 1;
         settings?.Invoke(appSettings);
         return new Host(MauiProgram.CreateMauiApp, preferences);
     }

@@ -21,8 +21,11 @@ while (!commands.IsCompleted)
     Console.WriteLine("> " + command);
     try
     {
-        if (!host.Do(command))
-            Console.WriteLine("commands: show | go ROUTE | tap NAME | set NAME VALUE | row LIST I [NAME] | menu LIST I TEXT | answer TEXT | pick PATH | wait SECONDS | back");
+        // open PATH: the .torrent file that Android hands over when a file is opened with the app.
+        if (command.StartsWith("open "))
+            host.Await(Transmission.Manager.App.Client.AddTorrentFileAndroid(new MemoryStream(File.ReadAllBytes(command[5..]))));
+        else if (!host.Do(command))
+            Console.WriteLine("commands: show | go ROUTE | tap NAME | set NAME VALUE | row LIST I [NAME] | menu LIST I TEXT | answer TEXT | pick PATH | open PATH | wait SECONDS | back");
     }
     catch (Exception e)
     {

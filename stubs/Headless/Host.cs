@@ -68,12 +68,41 @@ public sealed class Host
 
     public Page? CurrentPage => Window.Page is Shell shell ? shell.CurrentPage : Window.Page;
 
-    /// <summary>Runs the UI work that is due, and creates the visible Shell page as a platform's Shell does.</summary>
+    /// <summary>
+    /// Runs the UI work that is due, and creates the visible Shell page as a platform's Shell does, until the
+    /// app is idle and has no web request under way (at most 20 s).
+    /// </summary>
     public void Settle(int idleMs = 150)
     {
-        do Loop.Pump(idleMs);
-        while (RealizeShellContent());
+        var end = Environment.TickCount64 + 20000;
+        do
+        {
+            do Loop.Pump(idleMs);
+            while (RealizeShellContent());
+        }
+        while (Requests.InFlight > 0 && Environment.TickCount64 < end);
     }
+
+    /// <summary>Counts the HTTP requests under way, from the runtime's own events.</summary>
+    private sealed class RequestCounter : System.Diagnostics.Tracing.EventListener
+    {
+        private int _inFlight;
+        public int InFlight => Volatile.Read(ref _inFlight);
+
+        protected override void OnEventSourceCreated(System.Diagnostics.Tracing.EventSource source)
+        {
+            if (source.Name == "System.Net.Http")
+                EnableEvents(source, System.Diagnostics.Tracing.EventLevel.Informational);
+        }
+
+        protected override void OnEventWritten(System.Diagnostics.Tracing.EventWrittenEventArgs e)
+        {
+            if (e.EventName == "RequestStart") Interlocked.Increment(ref _inFlight);
+            else if (e.EventName == "RequestStop") Interlocked.Decrement(ref _inFlight);
+        }
+    }
+
+    private static readonly RequestCounter Requests = new();
 
     private bool RealizeShellContent()
     {

@@ -1,0 +1,126 @@
+using System.Globalization;
+using Transmission.Manager.Helpers;
+
+namespace Transmission.Manager.Tests;
+
+public class SettingsTests
+{
+    [Fact]
+    public void TogglesAndIntervalAreSavedAndReadBackAndReachTheTorrentsPage()
+    {
+        Daemon.Clear();
+        var host = TestApp.Start(settings: s => s.UpdateInterval = 5);
+        host.Go("SettingsPage");
+        Assert.Contains("[picker UpdateIntervalComboBox] 5 of", host.Screen());
+        host.Do("tap NotificationsToggle");
+        host.Do("tap BypassSSLValidationToggle");
+        host.Do("tap DisableFreeSpaceToggle");
+        host.Do("set UpdateIntervalComboBox 1");
+        var settings = new AppSettings();
+        Assert.Equal((false, true, true, 1), (settings.NotificationsEnabled, settings.BypassSSLValidation, settings.DisableFreeSpaceCheck, settings.UpdateInterval));
+        Assert.True(App.IntervalChanged);
+
+        host.Go("TorrentsPage");
+        Assert.False(App.IntervalChanged);
+        // The timer now ticks every second: a torrent added on the daemon shows within two.
+        Daemon.Add(Daemon.MakeTorrent("tick.bin", 1000));
+        host.Do("wait 2");
+        Assert.Single(host.Rows());
+
+        var again = TestApp.Start(preferences: host.PreferencesPath);
+        again.Go("SettingsPage");
+        var screen = again.Screen();
+        Assert.Contains("[switch NotificationsToggle] off", screen);
+        Assert.Contains("[switch BypassSSLValidationToggle] on", screen);
+        Assert.Contains("[switch DisableFreeSpaceToggle] on", screen);
+        Assert.Contains("[picker UpdateIntervalComboBox] 1 of", screen);
+    }
+
+    [Fact]
+    public void ThemeIsSetAndKeptAcrossARestart()
+    {
+        var host = TestApp.Start(withServer: false);
+        host.Go("SettingsPage");
+        foreach (var (button, saved, theme) in new[] { ("DarkRadioButton", "Dark", AppTheme.Dark), ("LightRadioButton", "Light", AppTheme.Light), ("DefaultRadioButton", "Unspecified", AppTheme.Unspecified), ("DarkRadioButton", "Dark", AppTheme.Dark) })
+        {
+            host.Do("tap " + button);
+            Assert.Equal((saved, theme), (new AppSettings().Theme, host.App.UserAppTheme));
+        }
+        var again = TestApp.Start(preferences: host.PreferencesPath);
+        Assert.Equal(AppTheme.Dark, again.App.UserAppTheme);
+        again.Go("SettingsPage");
+        Assert.Contains("[radio DarkRadioButton] Dark (x)", again.Screen());
+    }
+
+    [Fact]
+    public void StoredThemesMapToTheAppThemeAndUnknownOnesToTheSystem()
+    {
+        foreach (var (stored, theme) in new[] { ("Light", AppTheme.Light), ("Dark", AppTheme.Dark), ("Unspecified", AppTheme.Unspecified), ("Blue", AppTheme.Unspecified) })
+        {
+            var host = TestApp.Start(withServer: false, settings: s => s.Theme = stored);
+            Assert.Equal(theme, host.App.UserAppTheme);
+            host.Go("SettingsPage");
+            Assert.Contains(theme == AppTheme.Light ? "Light (x)" : theme == AppTheme.Dark ? "Dark (x)" : "Use system setting (x)", host.Screen());
+            Assert.Equal(stored == "Blue" ? "Unspecified" : stored, new AppSettings().Theme);
+        }
+    }
+
+    /// <summary>A restart: a new process's UI thread, which takes the default cultures the app sets.</summary>
+    private static void OnNewThread(Action body)
+    {
+        Exception? error = null;
+        var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
+        thread.Start();
+        thread.Join();
+        if (error != null) throw error;
+    }
+
+    [Fact]
+    public void LanguageRebuildsTheShellInItAndKeepsItAcrossARestart()
+    {
+        var (culture, uiCulture) = (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture);
+        try
+        {
+            var host = TestApp.Start(withServer: false);
+            host.Go("SettingsPage");
+            Assert.Contains("[picker LanguagePicker] System of System, 中文 (Chinese), English (English), Français (French), Deutsch (German), Italiano (Italian), Português (Portuguese), Русский (Russian), Español (Spanish)", host.Screen());
+            host.Do("set LanguagePicker Deutsch (German)");
+            Assert.Equal("de", new AppSettings().Language);
+            Assert.Equal(["Torrents", "Server", "Statistik", "Einstellungen des Servers", "Einstellungen"],
+                ((Shell)host.Window.Page!).Items.Select(i => i.Title));
+            Assert.Contains("Es sind keine Server konfiguriert", host.Screen());
+
+            CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.DefaultThreadCurrentCulture = null;
+            OnNewThread(() =>
+            {
+                var again = TestApp.Start(preferences: host.PreferencesPath);
+                Assert.Equal("Server", ((Shell)again.Window.Page!).Items[1].Title);
+                again.Go("SettingsPage");
+                Assert.Contains("[picker LanguagePicker] Deutsch (Deutsch)", again.Screen());
+                again.Do("set LanguagePicker System");
+                Assert.Equal("", new AppSettings().Language);
+                Assert.Equal("Servers", ((Shell)again.Window.Page!).Items[1].Title);
+            });
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.DefaultThreadCurrentCulture = null;
+            (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture) = (culture, uiCulture);
+        }
+    }
+
+    [Fact]
+    public void VersionAndFeedbackEmail()
+    {
+        var host = TestApp.Start(withServer: false);
+        host.Go("SettingsPage");
+        Assert.Contains("VersionLabel \"Version: " + typeof(App).Assembly.GetName().Version!.ToString(3) + "\"", host.Screen());
+        host.Do("tap FeedbackButton");
+        host.Do("answer Works well");
+        host.Do("tap FeedbackButton");
+        host.Do("answer");
+        Assert.Equal([("Transmission Manager", "Works well"), ("Transmission Manager", null)],
+            host.Email.Composed.Select(m => (m.Subject, m.Body)));
+        Assert.Equal(["feedback@mail.example"], host.Email.Composed[0].To);
+    }
+}

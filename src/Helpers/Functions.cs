@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Text.Json;
 using Transmission.Manager.Models;
 using Strings = Transmission.Manager.Resources.Strings.Resources;
 
@@ -62,7 +63,8 @@ public static class Functions {
     /// </summary>
     public static async Task<string> GetCountryFromIP(string address) {
         try {
-            return (await GeoIpClient.GetStringAsync(GeoIpUrl + "/" + Uri.EscapeDataString(address))).Trim();
+            var reply = await GeoIpClient.GetStringAsync(GeoIpUrl + "/json/" + Uri.EscapeDataString(address) + "?fields=countryCode");
+            return JsonDocument.Parse(reply).RootElement.GetProperty("countryCode").GetString() ?? "";
         }
         catch (Exception) {
             return "";

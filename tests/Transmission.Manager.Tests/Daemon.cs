@@ -31,7 +31,7 @@ public static class Daemon
     }
 
     /// <summary>Makes a file of that size and a .torrent for it with transmission-create; returns the .torrent's path.</summary>
-    public static string MakeTorrent(string name, int size, string? folder = null)
+    public static string MakeTorrent(string name, int size, string? folder = null, string? tracker = null)
     {
         folder ??= Path.Combine(Path.GetTempPath(), "tm-data");
         Directory.CreateDirectory(folder);
@@ -39,7 +39,7 @@ public static class Daemon
         File.WriteAllBytes(data, Enumerable.Range(0, size).Select(i => (byte)(i * 7 + name.Length)).ToArray());
         var torrent = Path.Combine(folder, name + ".torrent");
         File.Delete(torrent);
-        System.Diagnostics.Process.Start("transmission-create", ["-o", torrent, data])!.WaitForExit();
+        System.Diagnostics.Process.Start("transmission-create", tracker == null ? ["-o", torrent, data] : ["-o", torrent, "-t", tracker, data])!.WaitForExit();
         return torrent;
     }
 

@@ -85,6 +85,9 @@ public static class TestApp
         return condition();
     }
 
+    /// <summary>The torrents' names, in the list's order.</summary>
+    public static string[] Names(this Host host) => host.Rows().Select(r => r.Split(" | ")[1].Trim('"')).ToArray();
+
     /// <summary>The texts of the torrents list's rows, as the screen shows them.</summary>
     public static string[] Rows(this Host host) =>
         host.Screen().Split('\n').Where(l => l.StartsWith("    ") && l.Contains(": ")).Select(l => l.Trim()).ToArray();

@@ -5,9 +5,6 @@ namespace Transmission.Manager.Tests;
 
 public class TorrentActionsTests
 {
-    private static string[] Names(Headless.Host host) =>
-        host.Rows().Select(r => r.Split(" | ")[1].Trim('"')).ToArray();
-
     private static Headless.Host WithTorrents(params string[] names)
     {
         Daemon.Clear();
@@ -50,11 +47,11 @@ public class TorrentActionsTests
         host.Do("pick " + Daemon.MakeTorrent("picked.bin", 40_000));
         host.Do("tap AddTorrentButton");
         host.Do("answer File");
-        Assert.True(host.Until(() => Names(host).SequenceEqual(["picked.bin"])));
+        Assert.True(host.Until(() => host.Names().SequenceEqual(["picked.bin"])));
 
         var bytes = File.ReadAllBytes(Daemon.MakeTorrent("opened.bin", 30_000));
         Assert.True(host.Await(App.Client.AddTorrentFileAndroid(new MemoryStream(bytes))));
-        Assert.True(host.Until(() => Names(host).Contains("opened.bin")));
+        Assert.True(host.Until(() => host.Names().Contains("opened.bin")));
     }
 
     [Fact]
@@ -106,7 +103,7 @@ public class TorrentActionsTests
         Assert.Equal(3, Daemon.Torrents().Length);
         host.Do("tap DeleteAppBarButton");
         host.Do("answer Yes");
-        Assert.True(host.Until(() => Names(host).SequenceEqual(["a.bin", "c.bin"])));
+        Assert.True(host.Until(() => host.Names().SequenceEqual(["a.bin", "c.bin"])));
         Assert.Equal(["a.bin", "c.bin"], Daemon.Torrents().Select(t => t.Name).Order());
         Assert.False(File.Exists(Path.Combine(Daemon.Downloads, "b.bin")));
     }
@@ -143,20 +140,20 @@ public class TorrentActionsTests
         var host = WithTorrents("q1.bin", "q2.bin", "q3.bin");
         string[] Queue() => Daemon.Torrents().OrderBy(t => t.QueuePosition).Select(t => t.Name).ToArray();
         host.Do("menu TorrentsList 0 Move to bottom");
-        Assert.Equal(["q2.bin", "q3.bin", "q1.bin"], Names(host));
-        Assert.True(SpinWait.SpinUntil(() => Names(host).SequenceEqual(Queue()), 3000));
+        Assert.Equal(["q2.bin", "q3.bin", "q1.bin"], host.Names());
+        Assert.True(SpinWait.SpinUntil(() => host.Names().SequenceEqual(Queue()), 3000));
         host.Do("menu TorrentsList 2 Move to top");
         host.Do("menu TorrentsList 0 Move down");
-        Assert.Equal(["q2.bin", "q1.bin", "q3.bin"], Names(host));
+        Assert.Equal(["q2.bin", "q1.bin", "q3.bin"], host.Names());
         host.Do("menu TorrentsList 2 Move up");
-        Assert.Equal(["q2.bin", "q3.bin", "q1.bin"], Names(host));
-        Assert.True(SpinWait.SpinUntil(() => Names(host).SequenceEqual(Queue()), 3000));
+        Assert.Equal(["q2.bin", "q3.bin", "q1.bin"], host.Names());
+        Assert.True(SpinWait.SpinUntil(() => host.Names().SequenceEqual(Queue()), 3000));
 
         // At the ends of the list the row stays where it is.
         host.Do("menu TorrentsList 0 Move up");
         host.Do("menu TorrentsList 2 Move down");
-        Assert.Equal(["q2.bin", "q3.bin", "q1.bin"], Names(host));
-        Assert.True(SpinWait.SpinUntil(() => Names(host).SequenceEqual(Queue()), 3000));
+        Assert.Equal(["q2.bin", "q3.bin", "q1.bin"], host.Names());
+        Assert.True(SpinWait.SpinUntil(() => host.Names().SequenceEqual(Queue()), 3000));
     }
 
     [Fact]

@@ -22,9 +22,6 @@ public class TorrentsListTests
         return (big, small, mid);
     }
 
-    private static string[] Names(Headless.Host host) =>
-        host.Rows().Select(r => r.Split(" | ")[1].Trim('"')).ToArray();
-
     [Fact]
     public void ListShowsTheTorrentsWithTheirStateAndFollowsTheDaemon()
     {
@@ -38,7 +35,7 @@ public class TorrentsListTests
 
         Task.Run(() => Daemon.Rpc.TorrentRemove([big], false)).Wait();
         Task.Run(() => Daemon.Rpc.TorrentStart([mid])).Wait();
-        Assert.True(host.Until(() => Names(host).SequenceEqual(["small.bin", "mid.bin"]) && !host.Rows()[1].EndsWith("\"Paused\"")));
+        Assert.True(host.Until(() => host.Names().SequenceEqual(["small.bin", "mid.bin"]) && !host.Rows()[1].EndsWith("\"Paused\"")));
     }
 
     [Fact]
@@ -47,7 +44,7 @@ public class TorrentsListTests
         ThreeTorrents();
         var host = TestApp.Start();
         Assert.True(host.Until(() => host.Rows().Length == 3));
-        Assert.Equal(["big.bin", "small.bin", "mid.bin"], Names(host));
+        Assert.Equal(["big.bin", "small.bin", "mid.bin"], host.Names());
         var expected = new Dictionary<string, string[]>
         {
             ["Name"] = ["big.bin", "mid.bin", "small.bin"],
@@ -60,16 +57,16 @@ public class TorrentsListTests
         foreach (var (entry, names) in expected)
         {
             host.Do("set SortPicker " + entry);
-            Assert.True(host.Until(() => Names(host).SequenceEqual(names)), entry + ": " + string.Join(",", Names(host)));
+            Assert.True(host.Until(() => host.Names().SequenceEqual(names)), entry + ": " + string.Join(",", host.Names()));
         }
 
         host.Do("set SortPicker Name");
         host.Do("tap SortOrderButton");
-        Assert.True(host.Until(() => Names(host).SequenceEqual(["small.bin", "mid.bin", "big.bin"])));
+        Assert.True(host.Until(() => host.Names().SequenceEqual(["small.bin", "mid.bin", "big.bin"])));
         Assert.Equal(("Name", true), (new AppSettings().SortMode, new AppSettings().SortOrderReverse));
 
         var again = TestApp.Start(preferences: host.PreferencesPath);
-        Assert.True(again.Until(() => Names(again).SequenceEqual(["small.bin", "mid.bin", "big.bin"])));
+        Assert.True(again.Until(() => again.Names().SequenceEqual(["small.bin", "mid.bin", "big.bin"])));
         Assert.Contains("[picker SortPicker] Name of", again.Screen());
     }
 
@@ -87,7 +84,7 @@ public class TorrentsListTests
         foreach (var (entry, names) in expected)
         {
             host.Do("set FilterPicker " + entry);
-            Assert.True(host.Until(() => Names(host).SequenceEqual(names)), entry + ": " + string.Join(",", Names(host)));
+            Assert.True(host.Until(() => host.Names().SequenceEqual(names)), entry + ": " + string.Join(",", host.Names()));
         }
     }
 
@@ -98,9 +95,9 @@ public class TorrentsListTests
         var host = TestApp.Start();
         Assert.True(host.Until(() => host.Rows().Length == 3));
         host.Do("set SearchBar SMA");
-        Assert.Equal(["small.bin"], Names(host));
+        Assert.Equal(["small.bin"], host.Names());
         host.Do("wait 1.5");
-        Assert.Equal(["small.bin"], Names(host));
+        Assert.Equal(["small.bin"], host.Names());
         host.Do("set SearchBar");
         Assert.True(host.Until(() => host.Rows().Length == 3));
     }
@@ -113,7 +110,7 @@ public class TorrentsListTests
         Assert.True(host.Until(() => host.Rows().Length == 3));
         host.Go("//TorrentsPage?searchQuery=mid");
         Assert.Contains("[search SearchBar] mid", host.Screen());
-        Assert.Equal(["mid.bin"], Names(host));
+        Assert.Equal(["mid.bin"], host.Names());
         host.Go("//TorrentsPage?searchQuery=big");
         Assert.Contains("[search SearchBar] mid", host.Screen());
     }

@@ -12,7 +12,7 @@ namespace Transmission.Manager.Views
         /// Loads the XAML layout, whose file rows wire Clicked handlers named
         /// PriorityLowButton_Clicked and similar.
         /// </summary>
-        public DetailsPage()
+        private DetailsPage()
         {
             InitializeComponent();
         }

@@ -15,6 +15,12 @@ public sealed class Tracker : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly Dictionary<string, byte[]> _peers = new();
+    private int _announces;
+
+    public int Announces => Volatile.Read(ref _announces);
+
+    /// <summary>Seconds until the next regular announce that the tracker asks for.</summary>
+    public int Interval { get; set; } = 5;
 
     public Tracker(string prefix)
     {
@@ -25,6 +31,7 @@ public sealed class Tracker : IDisposable
             while (_listener.IsListening)
             {
                 var context = await _listener.GetContextAsync();
+                Interlocked.Increment(ref _announces);
                 var from = context.Request.RemoteEndPoint.Address;
                 var port = ushort.Parse(context.Request.QueryString["port"] ?? "0");
                 byte[] others;
@@ -33,7 +40,7 @@ public sealed class Tracker : IDisposable
                     _peers[from.ToString()] = [.. from.GetAddressBytes(), (byte)(port >> 8), (byte)port];
                     others = _peers.Where(p => p.Key != from.ToString()).SelectMany(p => p.Value).ToArray();
                 }
-                byte[] reply = [.. System.Text.Encoding.ASCII.GetBytes($"d8:intervali5e5:peers{others.Length}:"), .. others, (byte)'e'];
+                byte[] reply = [.. System.Text.Encoding.ASCII.GetBytes($"d8:intervali{Interval}e12:min intervali1e5:peers{others.Length}:"), .. others, (byte)'e'];
                 await context.Response.OutputStream.WriteAsync(reply);
                 context.Response.Close();
             }
@@ -51,7 +58,9 @@ public class DetailsTests
     [Fact]
     public void DetailsShowInformationPeersTrackersAndFilesAndSetPriorities()
     {
-        using var tracker = new Tracker("http://10.77.0.1:6969/");
+        // A tracker port of its own each run, so that no earlier run's tracker answers.
+        var trackerUrl = $"http://10.77.0.1:{20000 + Environment.ProcessId % 20000}/";
+        using var tracker = new Tracker(trackerUrl);
         var seederFolder = Task.Run(() => Seeder.GetSession()).Result!.DownloadDirectory;
         foreach (var client in new[] { Seeder, Leecher })
         {
@@ -59,23 +68,32 @@ public class DetailsTests
             if (ids.Length > 0) Task.Run(() => client.TorrentRemove(ids, true)).Wait();
         }
         Task.Run(() => Seeder.SetSessionSettings(new SessionSettings { SpeedLimitUp = 50, SpeedLimitUpEnabled = true })).Wait();
+        var name = $"shared{DateTime.Now:HHmmss}.bin";
         var torrent = Convert.ToBase64String(File.ReadAllBytes(
-            Daemon.MakeTorrent("shared.bin", 3_000_000, seederFolder, "http://10.77.0.1:6969/announce")));
+            Daemon.MakeTorrent(name, 3_000_000, seederFolder, trackerUrl + "announce")));
         Task.Run(() => Seeder.AddTorrent(new NewTorrent { Metainfo = torrent })).Wait();
         Task.Run(() => Leecher.AddTorrent(new NewTorrent { Metainfo = torrent })).Wait();
 
         var host = TestApp.Start(withServer: false, settings: s => s.ServerSet(new Server { Name = "leecher", Address = "127.0.0.1", Port = 9391, Active = true }));
         Assert.True(host.Until(() => host.Rows().Length == 1));
         Assert.True(SpinWait.SpinUntil(() => Task.Run(() => Leecher.GetTorrents(TorrentFields.ALL_FIELDS, [])).Result!.Torrents[0].Peers!.Length > 0, 30000));
+        // Once the next regular announce is far off, only the user's request brings one.
+        tracker.Interval = 600;
+        var announces = tracker.Announces;
+        Assert.True(SpinWait.SpinUntil(() => tracker.Announces > announces + 1, 15000));
+        Thread.Sleep(1500);
+        announces = tracker.Announces;
+        host.Do("menu TorrentsList 0 Ask tracker for more peers");
+        Assert.True(SpinWait.SpinUntil(() => tracker.Announces > announces, 15000));
         host.Do("row TorrentsList 0");
 
         var screen = host.Screen();
-        Assert.Contains("== shared.bin (DetailsPage", screen);
+        Assert.Contains($"== {name} (DetailsPage", screen);
         Assert.Contains("\"Size\" | \"2.86 MB (", screen);
         Assert.Contains("\"Error\" | \"None\"", screen);
         Assert.Contains("\"10.77.0.2\"", screen);
-        Assert.Contains("\"Tier 1: http://10.77.0.1:6969\" | \"Last announce: ", screen);
-        Assert.Contains("\"shared.bin\" | [progress", screen);
+        Assert.Contains($"\"Tier 1: {trackerUrl.TrimEnd('/')}\" | \"Last announce: ", screen);
+        Assert.Contains($"\"{name}\" | [progress", screen);
 
         host.Do("row FilesView 0 PriorityHighButton");
         Assert.Equal([1], Task.Run(() => Leecher.GetTorrents(TorrentFields.ALL_FIELDS, [])).Result!.Torrents[0].Priorities);
@@ -111,7 +129,7 @@ public class DetailsTests
         };
         var rows = details.Information().ToDictionary(r => r.Field, r => r.Value);
         Assert.Equal(("Unknown", "None", "Paused", "Unknown", "None"),
-            (rows["Remaining time"], rows["Error"], rows["Running time"] == "Paused" ? "Paused" : rows["Running time"], rows["Origin"], rows["Comment"]));
+            (rows["Remaining time"], rows["Error"], rows["Running time"], rows["Origin"], rows["Comment"]));
         var files = details.Files([]);
         Assert.Equal([(0, 0.0, 0), (1, 0.5, 1)], files.Select(f => (f.Id, f.PercentDone, f.Priority)));
         Assert.Equal("1.00 KB of 2.00 KB", files[1].Size);

@@ -171,7 +171,7 @@ public class TorrentActionsTests
     }
 
     [Fact]
-    public void VerifySetLocationRenameAndAskTracker()
+    public void VerifySetLocationAndRename()
     {
         var host = WithTorrents("v.bin");
         host.Do("menu TorrentsList 0 Verify local data");
@@ -190,9 +190,6 @@ public class TorrentActionsTests
         host.Do("answer w.bin");
         Assert.Equal("w.bin", Daemon.Torrents()[0].Name);
         Assert.Contains("\"w.bin\"", host.Rows()[0]);
-
-        host.Do("menu TorrentsList 0 Ask tracker for more peers");
-        Assert.Empty(host.Dialogs.Open);
     }
 
     [Fact]

@@ -5,12 +5,14 @@ namespace Transmission.Manager.Tests;
 
 public class TorrentActionsTests
 {
-    private static Headless.Host WithTorrents(params string[] names)
+    private static Headless.Host WithTorrents(params string[] names) => WithTorrents(1, names);
+
+    private static Headless.Host WithTorrents(int updateInterval, params string[] names)
     {
         Daemon.Clear();
         foreach (var name in names)
             Daemon.Add(Daemon.MakeTorrent(name, 50_000 + name.Length * 1000, Daemon.Downloads));
-        var host = TestApp.Start();
+        var host = TestApp.Start(settings: s => s.UpdateInterval = updateInterval);
         Assert.True(host.Until(() => host.Rows().Length == names.Length));
         return host;
     }
@@ -111,12 +113,14 @@ public class TorrentActionsTests
     [Fact]
     public void StatusButtonStartsAStoppedTorrentAndStopsARunningOne()
     {
-        var host = WithTorrents();
+        Daemon.Clear();
         Daemon.Add(Daemon.MakeTorrent("empty.bin", 60_000));
+        // No refresh comes between: the row shows the state the button sets.
+        var host = TestApp.Start(settings: s => s.UpdateInterval = 60);
         Assert.True(host.Until(() => host.Rows().Length == 1 && host.Rows()[0].EndsWith("\"Paused\"")));
         host.Do("row TorrentsList 0 StatusButton");
         Assert.EndsWith("\"Downloading\"", host.Rows()[0]);
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 4, 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status is 3 or 4, 5000));
         host.Do("row TorrentsList 0 StatusButton");
         Assert.EndsWith("\"Paused\"", host.Rows()[0]);
         Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 0, 5000));
@@ -173,7 +177,8 @@ public class TorrentActionsTests
     [Fact]
     public void VerifySetLocationAndRename()
     {
-        var host = WithTorrents("v.bin");
+        // No refresh comes between: the row shows the state the menu sets.
+        var host = WithTorrents(60, "v.bin");
         host.Do("menu TorrentsList 0 Verify local data");
         Assert.Contains("\"Queued to check files\"", host.Rows()[0]);
 

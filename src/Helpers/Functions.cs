@@ -11,7 +11,7 @@ public static class Functions {
     /// <summary>
     /// Where the geo-IP web service answers; the GEOIP_URL environment variable points the app at another.
     /// </summary>
-    public static string GeoIpUrl { get; set; } = Environment.GetEnvironmentVariable("GEOIP_URL") ?? "http://127.0.0.1:8765";
+    private static readonly string GeoIpUrl = Environment.GetEnvironmentVariable("GEOIP_URL") ?? "http://127.0.0.1:8765";
 
     private static readonly HttpClient GeoIpClient = new() { Timeout = TimeSpan.FromSeconds(5) };
 

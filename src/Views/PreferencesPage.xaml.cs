@@ -26,8 +26,8 @@ public partial class PreferencesPage : ContentPage
     public PreferencesPage()
     {
         InitializeComponent();
-        DaysPicker.ItemsSource = _days.Select(d => new { d.Name }).ToList();
-        EncryptionPicker.ItemsSource = _encryptions.Select(e => new { e.Name }).ToList();
+        DaysPicker.ItemsSource = _days.Select(d => d.Name).ToList();
+        EncryptionPicker.ItemsSource = _encryptions.Select(e => e.Name).ToList();
     }
 
     protected override async void OnAppearing()

@@ -1,5 +1,11 @@
 using System.Globalization;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Transmission.Manager.Helpers;
+using Transmission.Manager.ViewModel;
 
 namespace Transmission.Manager.Tests;
 
@@ -122,5 +128,55 @@ public class SettingsTests
         Assert.Equal([("Transmission Manager", "Works well"), ("Transmission Manager", null)],
             host.Email.Composed.Select(m => (m.Subject, m.Body)));
         Assert.Equal(["feedback@mail.example"], host.Email.Composed[0].To);
+    }
+
+    /// <summary>
+    /// An RPC endpoint on 127.0.0.1 behind a self-signed certificate, answering every request with success.
+    /// </summary>
+    private static int SelfSignedRpc()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var certificate = X509CertificateLoader.LoadPkcs12(
+            request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx), null);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using var ssl = new SslStream(client.GetStream());
+                    try
+                    {
+                        await ssl.AuthenticateAsServerAsync(certificate);
+                        await ssl.ReadAsync(new byte[8192]);
+                        var body = """{"result":"success","arguments":{}}"""u8.ToArray();
+                        await ssl.WriteAsync(System.Text.Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                        await ssl.WriteAsync(body);
+                    }
+                    catch (Exception) { }
+                    client.Dispose();
+                });
+            }
+        });
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    [Fact]
+    public void BypassSslValidationReachesTheClient()
+    {
+        var port = SelfSignedRpc().ToString();
+        var host = TestApp.Start(withServer: false);
+        var client = new TorrentClient();
+        client.SetupServer("HTTPS", "127.0.0.1", port);
+        Assert.False(host.Await(client.GetServerConnectivity()));
+
+        host.Go("SettingsPage");
+        host.Do("tap BypassSSLValidationToggle");
+        client.SetupServer("HTTPS", "127.0.0.1", port);
+        Assert.True(host.Await(client.GetServerConnectivity()));
     }
 }

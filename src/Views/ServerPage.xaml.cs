@@ -40,6 +40,8 @@ public partial class ServerPage : ContentPage
         if (BindingContext != null)
         {
             _server = (Models.Server)BindingContext;            
+            // A saved server keeps its password encrypted; the page shows, tests and saves the plain one.
+            serverPassword.Text = Encryption.AESDecrypt(_server.Password);
             // An empty name marks a new server: credentials stay disabled until authentication is
             // switched on, and there is nothing to delete yet.
             if (_server.Name == "")
@@ -59,12 +61,12 @@ public partial class ServerPage : ContentPage
         ProgressIndicator.IsRunning = true;
         SaveButton.IsEnabled = false;
 
-        // The first server saved while no server counts as active becomes the default; every later
-        // save stores this one as inactive.
+        // The first server saved while no server counts as active becomes the default, and the active
+        // server stays active when edited; every other save stores this one as inactive.
         if (_settings.ServersCount(true) == 0)
             _server.Active = true;
         else
-            _server.Active = false;
+            _server.Active = _settings.ServerActiveGet()?.Name == _server.Name;
 
         // An empty string means the connection test passed; otherwise the text is shown and
         // nothing is saved.

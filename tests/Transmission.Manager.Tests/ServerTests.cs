@@ -73,16 +73,25 @@ public class ServerTests
     }
 
     [Fact]
-    public void EditSavesTheChangedAddressUnderTheSameName()
+    public void EditSavesTheChangedAddressUnderTheSameNameAndKeepsItActive()
     {
-        var host = TestApp.Start();
+        var host = TestApp.Start(settings: s => s.ServerSet(new Server
+        {
+            Name = "auth", Address = "127.0.0.1", Port = AuthPort + 1, Authentication = true, UserName = "alice", Password = "secret"
+        }));
         host.Go("ServersPage");
         host.Do("menu ServersList 0 Edit");
         Assert.Contains("[entry serverName] local", host.Screen());
         host.Do("set serverAddress localhost");
         host.Do("tap SaveButton");
-        var saved = Assert.Single(new AppSettings().ServersGet());
-        Assert.Equal(("local", "localhost"), (saved.Name, saved.Address));
+        var saved = new AppSettings().ServersGet()[0];
+        Assert.Equal(("local", "localhost", true), (saved.Name, saved.Address, saved.Active));
+
+        host.Do("row ServersList 1");
+        host.Do("set serverPort " + AuthPort);
+        host.Do("tap SaveButton");
+        saved = new AppSettings().ServersGet()[1];
+        Assert.Equal(("auth", AuthPort, false, "secret"), (saved.Name, saved.Port, saved.Active, Encryption.AESDecrypt(saved.Password)));
     }
 
     [Fact]

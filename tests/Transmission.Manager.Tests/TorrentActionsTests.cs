@@ -18,7 +18,7 @@ public class TorrentActionsTests
     }
 
     [Fact]
-    public void AddByMagnetLinkAddsItPausedAndAnEmptyOrCancelledLinkIsNotValid()
+    public void AddByMagnetLinkAddsItPausedAnEmptyLinkIsNotValidAndRenameWaitsForMetadata()
     {
         var host = WithTorrents();
         host.Do("tap AddTorrentButton");
@@ -31,15 +31,17 @@ public class TorrentActionsTests
         Assert.All(host.Rows(), r => Assert.EndsWith("\"Retrieving metadata\"", r));
         Assert.All(Daemon.Torrents(), t => Assert.Equal(0, t.Status));
 
-        foreach (var answer in new[] { "", "" })
-        {
-            host.Do("tap AddTorrentButton");
-            host.Do("answer Address");
-            host.Do("answer " + answer);
-            Assert.Contains("[alert] Error / URL not valid", host.Screen());
-            host.Do("answer OK");
-        }
+        // The finger's empty answer cancels the prompt, which returns what an empty link does.
+        host.Do("tap AddTorrentButton");
+        host.Do("answer Address");
+        host.Do("answer");
+        Assert.Contains("[alert] Error / URL not valid", host.Screen());
+        host.Do("answer OK");
         Assert.Equal(2, Daemon.Torrents().Length);
+
+        // Rename is not offered before the metadata is whole.
+        host.Do("menu TorrentsList 0 Rename");
+        Assert.Empty(host.Dialogs.Open);
     }
 
     [Fact]
@@ -195,18 +197,6 @@ public class TorrentActionsTests
         host.Do("answer w.bin");
         Assert.Equal("w.bin", Daemon.Torrents()[0].Name);
         Assert.Contains("\"w.bin\"", host.Rows()[0]);
-    }
-
-    [Fact]
-    public void RenameIsNotOfferedBeforeTheMetadataIsWhole()
-    {
-        var host = WithTorrents();
-        host.Do("tap AddTorrentButton");
-        host.Do("answer Address");
-        host.Do("answer " + Daemon.Magnet("nometa"));
-        Assert.True(host.Until(() => host.Rows().Length == 1));
-        host.Do("menu TorrentsList 0 Rename");
-        Assert.Empty(host.Dialogs.Open);
     }
 
     [Fact]

@@ -22,6 +22,14 @@ public class TorrentsListTests
         return (big, small, mid);
     }
 
+    private static Headless.Host ListingThree()
+    {
+        ThreeTorrents();
+        var host = TestApp.Start();
+        Assert.True(host.Until(() => host.Rows().Length == 3));
+        return host;
+    }
+
     [Fact]
     public void ListShowsTheTorrentsWithTheirStateAndFollowsTheDaemon()
     {
@@ -41,9 +49,7 @@ public class TorrentsListTests
     [Fact]
     public void SortByEachEntryAndReverseAreKeptAcrossARestart()
     {
-        ThreeTorrents();
-        var host = TestApp.Start();
-        Assert.True(host.Until(() => host.Rows().Length == 3));
+        var host = ListingThree();
         Assert.Equal(["big.bin", "small.bin", "mid.bin"], host.Names());
         var expected = new Dictionary<string, string[]>
         {
@@ -73,9 +79,7 @@ public class TorrentsListTests
     [Fact]
     public void FilterShowsOnlyTheTorrentsInThatState()
     {
-        ThreeTorrents();
-        var host = TestApp.Start();
-        Assert.True(host.Until(() => host.Rows().Length == 3));
+        var host = ListingThree();
         var expected = new Dictionary<string, string[]>
         {
             ["Seeding"] = ["big.bin"], ["Paused"] = ["small.bin", "mid.bin"], ["Active"] = ["small.bin", "mid.bin"],
@@ -91,9 +95,7 @@ public class TorrentsListTests
     [Fact]
     public void SearchNarrowsTheListAndClearingBringsTheRestBack()
     {
-        ThreeTorrents();
-        var host = TestApp.Start();
-        Assert.True(host.Until(() => host.Rows().Length == 3));
+        var host = ListingThree();
         host.Do("set SearchBar SMA");
         Assert.Equal(["small.bin"], host.Names());
         host.Do("wait 1.5");
@@ -105,9 +107,7 @@ public class TorrentsListTests
     [Fact]
     public void ShellQuerySearchQueryFillsAnEmptySearchBox()
     {
-        ThreeTorrents();
-        var host = TestApp.Start();
-        Assert.True(host.Until(() => host.Rows().Length == 3));
+        var host = ListingThree();
         host.Go("//TorrentsPage?searchQuery=mid");
         Assert.Contains("[search SearchBar] mid", host.Screen());
         Assert.Equal(["mid.bin"], host.Names());

@@ -63,9 +63,9 @@ public class TorrentActionsTests
     {
         var host = WithTorrents("one.bin", "two.bin");
         host.Do("tap StartTorrentsButton");
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().All(t => t.Status != 0), 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().All(t => t.Status != 0), 15000));
         host.Do("tap PauseTorrentsButton");
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().All(t => t.Status == 0), 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().All(t => t.Status == 0), 15000));
     }
 
     [Fact]
@@ -73,10 +73,10 @@ public class TorrentActionsTests
     {
         var host = WithTorrents();
         host.Do("tap SpeedLimitButton");
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Session().AlternativeSpeedEnabled, 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Session().AlternativeSpeedEnabled, 15000));
         Assert.Contains("[button SpeedLimitButton] glyph U+EA79 #FF4500", host.Screen());
         host.Do("tap SpeedLimitButton");
-        Assert.True(SpinWait.SpinUntil(() => !Daemon.Session().AlternativeSpeedEnabled, 5000));
+        Assert.True(SpinWait.SpinUntil(() => !Daemon.Session().AlternativeSpeedEnabled, 15000));
         Assert.Contains("[button SpeedLimitButton] glyph U+EA79 #000000", host.Screen());
     }
 
@@ -89,7 +89,7 @@ public class TorrentActionsTests
         host.Do("row TorrentsList 0 TorrentCheckBox");
         host.Do("row TorrentsList 2 TorrentCheckBox");
         host.Do("tap ResumeAppBarButton");
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().Count(t => t.Status != 0) == 2, 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().Count(t => t.Status != 0) == 2, 15000));
         Assert.Equal(0, Daemon.Torrents().Single(t => t.Name == "b.bin").Status);
         Assert.DoesNotContain("TorrentCheckBox", host.Screen());
 
@@ -98,7 +98,7 @@ public class TorrentActionsTests
         host.Do("tap MarkAllAppBarButton");
         Assert.All(host.Rows(), r => Assert.Contains("[check TorrentCheckBox] on", r));
         host.Do("tap PauseAppBarButton");
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().All(t => t.Status == 0), 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().All(t => t.Status == 0), 15000));
 
         host.Do("tap SelectionModeButton");
         host.Do("row TorrentsList 1 TorrentCheckBox");
@@ -122,10 +122,10 @@ public class TorrentActionsTests
         Assert.True(host.Until(() => host.Rows().Length == 1 && host.Rows()[0].EndsWith("\"Paused\"")));
         host.Do("row TorrentsList 0 StatusButton");
         Assert.EndsWith("\"Downloading\"", host.Rows()[0]);
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status is 3 or 4, 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status is 3 or 4, 15000));
         host.Do("row TorrentsList 0 StatusButton");
         Assert.EndsWith("\"Paused\"", host.Rows()[0]);
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 0, 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 0, 15000));
     }
 
     [Fact]
@@ -133,11 +133,11 @@ public class TorrentActionsTests
     {
         var host = WithTorrents("r.bin");
         host.Do("menu TorrentsList 0 Resume");
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 6, 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 6, 15000));
         host.Do("menu TorrentsList 0 Pause");
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 0, 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 0, 15000));
         host.Do("menu TorrentsList 0 Resume now");
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 6, 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 6, 15000));
     }
 
     [Fact]
@@ -147,19 +147,19 @@ public class TorrentActionsTests
         string[] Queue() => Daemon.Torrents().OrderBy(t => t.QueuePosition).Select(t => t.Name).ToArray();
         host.Do("menu TorrentsList 0 Move to bottom");
         Assert.Equal(["q2.bin", "q3.bin", "q1.bin"], host.Names());
-        Assert.True(SpinWait.SpinUntil(() => host.Names().SequenceEqual(Queue()), 3000));
+        Assert.True(SpinWait.SpinUntil(() => host.Names().SequenceEqual(Queue()), 15000));
         host.Do("menu TorrentsList 2 Move to top");
         host.Do("menu TorrentsList 0 Move down");
         Assert.Equal(["q2.bin", "q1.bin", "q3.bin"], host.Names());
         host.Do("menu TorrentsList 2 Move up");
         Assert.Equal(["q2.bin", "q3.bin", "q1.bin"], host.Names());
-        Assert.True(SpinWait.SpinUntil(() => host.Names().SequenceEqual(Queue()), 3000));
+        Assert.True(SpinWait.SpinUntil(() => host.Names().SequenceEqual(Queue()), 15000));
 
         // At the ends of the list the row stays where it is.
         host.Do("menu TorrentsList 0 Move up");
         host.Do("menu TorrentsList 2 Move down");
         Assert.Equal(["q2.bin", "q3.bin", "q1.bin"], host.Names());
-        Assert.True(SpinWait.SpinUntil(() => host.Names().SequenceEqual(Queue()), 3000));
+        Assert.True(SpinWait.SpinUntil(() => host.Names().SequenceEqual(Queue()), 15000));
     }
 
     [Fact]

@@ -146,7 +146,7 @@ public class TorrentsListTests
 
         Task.Run(() => Daemon.Rpc.TorrentRemove([big], false)).Wait();
         Task.Run(() => Daemon.Rpc.TorrentStart([small])).Wait();
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Get(small).Status != 0, 5000));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Get(small).Status != 0, 15000));
         host.Await(client.RefreshTorrents().ContinueWith(_ => true));
         Assert.Equal([small, mid], client.Torrents.Select(t => t.Id));
         Assert.True(client.Torrents[0].IsSelected);

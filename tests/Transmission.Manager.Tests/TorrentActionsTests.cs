@@ -117,6 +117,8 @@ public class TorrentActionsTests
     {
         Daemon.Clear();
         Daemon.Add(Daemon.MakeTorrent("empty.bin", 60_000));
+        // The daemon checks a new torrent's data first; the app opens once that is done.
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 0, 15000));
         // No refresh comes between: the row shows the state the button sets.
         var host = TestApp.Start(settings: s => s.UpdateInterval = 60);
         Assert.True(host.Until(() => host.Rows().Length == 1 && host.Rows()[0].EndsWith("\"Paused\"")));

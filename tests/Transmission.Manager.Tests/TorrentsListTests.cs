@@ -18,7 +18,8 @@ public class TorrentsListTests
         var big = Daemon.Add(Daemon.MakeTorrent("big.bin", 300_000, Daemon.Downloads), paused: false);
         var small = Daemon.Add(Daemon.MakeTorrent("small.bin", 20_000, Daemon.Downloads));
         var mid = Daemon.Add(Daemon.MakeTorrent("mid.bin", 100_000));
-        Assert.True(SpinWait.SpinUntil(() => Daemon.Get(big).Status == (int)TorrentStatus.Seeding, 10000));
+        // The daemon checks each new torrent's data first.
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().Select(t => t.Status).Order().SequenceEqual([0, 0, (int)TorrentStatus.Seeding]), 15000));
         return (big, small, mid);
     }
 

@@ -77,12 +77,12 @@ public class DetailsTests
         var host = TestApp.Start(withServer: false, settings: s => s.ServerSet(new Server { Name = "leecher", Address = "127.0.0.1", Port = 9391, Active = true }));
         Assert.True(host.Until(() => host.Rows().Length == 1));
         Assert.True(SpinWait.SpinUntil(() => Task.Run(() => Leecher.GetTorrents(TorrentFields.ALL_FIELDS, [])).Result!.Torrents[0].Peers!.Length > 0, 30000));
-        // Once the next regular announce is far off, only the user's request brings one.
+        // Once the leecher's next regular announce is far off, only the user's request brings one.
         tracker.Interval = 600;
-        var announces = tracker.Announces;
-        Assert.True(SpinWait.SpinUntil(() => tracker.Announces > announces + 1, 15000));
+        Assert.True(SpinWait.SpinUntil(() => Task.Run(() => Leecher.GetTorrents(TorrentFields.ALL_FIELDS, [])).Result!.Torrents[0]
+            .TrackerStats[0].NextAnnounceTime > DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 300, 15000));
         Thread.Sleep(1500);
-        announces = tracker.Announces;
+        var announces = tracker.Announces;
         host.Do("menu TorrentsList 0 Ask tracker for more peers");
         Assert.True(SpinWait.SpinUntil(() => tracker.Announces > announces, 15000));
         host.Do("row TorrentsList 0");

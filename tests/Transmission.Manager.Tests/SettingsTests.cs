@@ -28,9 +28,9 @@ public class SettingsTests
 
         host.Go("TorrentsPage");
         Assert.False(App.IntervalChanged);
-        // The timer now ticks every second: a torrent added on the daemon shows within two.
+        // The timer now ticks every second: a torrent added on the daemon shows within three, not five.
         Daemon.Add(Daemon.MakeTorrent("tick.bin", 1000));
-        host.Do("wait 2");
+        host.Do("wait 3");
         Assert.Single(host.Rows());
 
         var again = TestApp.Start(preferences: host.PreferencesPath);

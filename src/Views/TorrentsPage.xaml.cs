@@ -631,7 +631,7 @@ namespace Transmission.Manager.Views
                     if (answer)
                     {
                         int[] torrentIds = [torrent.Id];
-                        // deleteLocalData: true removes the downloaded files on the server as well
+                        // deleteData: true removes the downloaded files on the server as well
                         // as the torrent entry.
                         var removeResult = await App.Client.TorrentRemove(torrentIds, deleteData: true);
                         if (removeResult)

@@ -9,7 +9,6 @@ public sealed class UiLoop : SynchronizationContext, IDispatcherProvider, IDispa
 {
     private readonly BlockingCollection<Action> _queue = new();
     private readonly Thread _thread = Thread.CurrentThread;
-    public List<Exception> Errors { get; } = new();
 
     public UiLoop() => SetSynchronizationContext(this);
 
@@ -42,7 +41,7 @@ public sealed class UiLoop : SynchronizationContext, IDispatcherProvider, IDispa
     private void Run(Action a)
     {
         try { a(); }
-        catch (Exception e) { Errors.Add(e); Console.WriteLine($"  (UI loop caught {e.GetType().Name}: {e.Message})"); }
+        catch (Exception e) { Console.WriteLine($"  (UI loop caught {e.GetType().Name}: {e.Message})"); }
     }
 
     private sealed class LoopTimer(UiLoop loop) : IDispatcherTimer

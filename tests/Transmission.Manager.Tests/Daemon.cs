@@ -75,8 +75,6 @@ public static class TestApp
         return new Host(MauiProgram.CreateMauiApp, preferences);
     }
 
-    public static T Page<T>(this Host host) where T : Page => (T)host.CurrentPage!;
-
     /// <summary>Runs the app until the condition holds (replies arrive, the timer ticks), at most 15 s.</summary>
     public static bool Until(this Host host, Func<bool> condition)
     {

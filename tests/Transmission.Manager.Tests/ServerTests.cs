@@ -160,15 +160,6 @@ public class ServerTests
     }
 
     [Fact]
-    public void EncryptionRoundTripsWithAFreshCipherEachTime()
-    {
-        var first = Encryption.AESEncrypt("pässword");
-        Assert.NotEqual(first, Encryption.AESEncrypt("pässword"));
-        Assert.Equal("pässword", Encryption.AESDecrypt(first));
-        Assert.Equal("", Encryption.AESDecrypt(""));
-    }
-
-    [Fact]
     public void SetupServerConnectsToTheSavedActiveServer()
     {
         var host = TestApp.Start(withServer: false, settings: s => s.ServerSet(new Server

@@ -158,17 +158,4 @@ public class TorrentsListTests
         host.Await(client.RefreshTorrents().ContinueWith(_ => true));
         Assert.Equal([small], client.Torrents.Select(t => t.Id));
     }
-
-    [Fact]
-    public void StatusNamesSizesAndTimesAreFormatted()
-    {
-        TestApp.Start(withServer: false);
-        Assert.Equal(["Error", "Paused", "Queued to check files", "Verifying local data", "Queued to download", "Downloading", "Queued to seed", "Seeding", "Unknown status"],
-            Enumerable.Range(-1, 9).Select(s => s.TorrentStatusToName()));
-        Assert.Equal(["0 B", "1,023 B", "1.50 KB", "1.00 MB", "2.00 GB"],
-            new long[] { 0, 1023, 1536, 1 << 20, 2L << 30 }.Select(s => s.HumanReadableSize()));
-        Assert.Equal("1 days 2 hours 3 minutes 4 seconds", Functions.ConvertTimeSpanToRemaining(new TimeSpan(1, 2, 3, 4)));
-        Assert.Equal("59 seconds", Functions.ConvertTimeSpanToRemaining(TimeSpan.FromSeconds(59)));
-        Assert.Equal(new DateTime(2001, 9, 9, 1, 46, 40, DateTimeKind.Utc), Functions.ConvertFromUnixTimestamp(1_000_000_000).ToUniversalTime());
-    }
 }

@@ -42,7 +42,7 @@ public partial class PreferencesPage : ContentPage
                 return;
             }
 
-            if (!App.Client.ClientIsActive())
+            if (App.Client.ClientIsActive() == false || App.ServerChanged)
                 App.Client.SetupServer();
 
             var session = await App.Client.GetSessionInfo();

@@ -74,6 +74,9 @@ public partial class ServerPage : ContentPage
         if (string.IsNullOrEmpty(msg))
         {
             _settings.ServerSet(_server);
+            // The pages reconnect to the saved values of the active server.
+            if (_server.Active)
+                App.ServerChanged = true;
 
             await this.Navigation.PopAsync();
         }

@@ -99,6 +99,12 @@ public partial class ServersPage : ContentPage
                     // Deletion is keyed by name, so any other server sharing that name may be
                     // affected too.
                     settings.ServerDelete(server.Name);
+                    // With the active server gone, the first remaining one takes its place.
+                    if (server.Active)
+                    {
+                        settings.ServerActivateFirst();
+                        App.ServerChanged = true;
+                    }
                     ReloadServers();
                 }
             }

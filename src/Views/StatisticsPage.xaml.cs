@@ -48,6 +48,10 @@ public partial class StatisticsPage
                 return;
             }
 
+            // Connects as TorrentsPage does; that page clears ServerChanged when it reconnects.
+            if (App.Client.ClientIsActive() == false || App.ServerChanged)
+                App.Client.SetupServer();
+
             StackLayoutNoTorrents.IsVisible = false;
             LoadingIndicator.IsVisible = true;
 

@@ -138,6 +138,45 @@ public class ServerTests
     }
 
     [Fact]
+    public void EveryPageFollowsTheActiveServerWhenAddedSwitchedRemovedOrEdited()
+    {
+        var authFolder = Task.Run(() => new Transmission.API.Client($"http://127.0.0.1:{AuthPort}/transmission/rpc", "alice", "secret", false).GetSession()).Result!.DownloadDirectory;
+        var host = TestApp.Start(withServer: false, settings: s => s.ServerSet(new Server
+        {
+            Name = "auth", Address = "127.0.0.1", Port = AuthPort, Authentication = true, UserName = "alice", Password = "secret"
+        }));
+        host.Go("ServersPage");
+        Fill(host, "local", Daemon.Port);
+        host.Do("tap SaveButton");
+        host.Go("StatisticsPage");
+        Assert.Contains("\"Total torrents\"", host.Screen());
+
+        host.Go("ServersPage");
+        host.Do("row ServersList 0 ServerCheckBox");
+        host.Go("PreferencesPage");
+        Assert.Contains("[entry DownloadToEntry] " + authFolder + "\n", host.Screen());
+
+        host.Go("TorrentsPage");
+        host.Go("ServersPage");
+        host.Do("menu ServersList 0 Remove");
+        host.Do("answer Yes");
+        Assert.Contains("0: [check ServerCheckBox] on | \"local\"", host.Screen());
+        host.Go("PreferencesPage");
+        Assert.Contains("[entry DownloadToEntry] " + Daemon.Downloads + "\n", host.Screen());
+
+        host.Go("TorrentsPage");
+        host.Go("ServersPage");
+        host.Do("row ServersList 0");
+        host.Do("set serverPort " + AuthPort);
+        host.Do("tap serverAuthentication");
+        host.Do("set serverUserName alice");
+        host.Do("set serverPassword secret");
+        host.Do("tap SaveButton");
+        host.Go("PreferencesPage");
+        Assert.Contains("[entry DownloadToEntry] " + authFolder + "\n", host.Screen());
+    }
+
+    [Fact]
     public void SettingsKeepServersByNameWithOneActive()
     {
         TestApp.Start(withServer: false);

@@ -230,7 +230,7 @@ public class TorrentClient
                 if (allTorrentsObjects != null)
                 {
                     // Every branch is the same except for the Where predicate. Status 0 is treated
-                    // as paused, 4 as downloading and 6 as seeding, and Active combines 0 and 4.
+                    // as paused, 4 as downloading and 6 as seeding, and Active combines 4 and 6.
                     // Finished uses the server's IsFinished flag, and Error takes any nonzero
                     // error code. An unlisted FilterMode falls through and returns the empty
                     // array.
@@ -261,14 +261,14 @@ public class TorrentClient
                             if (!SortOrderReverse)
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 0 || x.Status == 4).OrderBy(x =>
+                                        .Where(x => x.Status == 4 || x.Status == 6).OrderBy(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 0 || x.Status == 4).OrderByDescending(x =>
+                                        .Where(x => x.Status == 4 || x.Status == 6).OrderByDescending(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
@@ -395,7 +395,8 @@ public class TorrentClient
 
             if (result)
             {
-                UpdateTorrentStatus((int)ids[0], TorrentStatus.Stopped);
+                foreach (var id in ids)
+                    UpdateTorrentStatus((int)id, TorrentStatus.Stopped);
             }
         }
 
@@ -412,7 +413,8 @@ public class TorrentClient
 
             if (result)
             {
-                UpdateTorrentStatus((int)ids[0], TorrentStatus.Downloading);
+                foreach (var id in ids)
+                    UpdateTorrentStatus((int)id, TorrentStatus.Downloading);
             }
         }
 

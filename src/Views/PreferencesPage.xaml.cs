@@ -138,6 +138,8 @@ public partial class PreferencesPage : ContentPage
                 BlocklistEnabled = BlocklistSwitch.IsToggled,
                 BlocklistUrl = BlocklistUrlEntry.Text
             };
+            // The app adds torrents paused or not by its own setting, so the switch is kept there too.
+            _settings.StartAddedTorrents = StartWhenAddedSwitch.IsToggled;
             Message.Text = await App.Client.SetSessionSettings(settings) ? Strings.Success : Strings.Error;
         }
         catch (Exception ex)

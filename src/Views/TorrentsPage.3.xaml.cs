@@ -1,5 +1,6 @@
 using System.Xml.Linq;
 using Microsoft.Maui.Controls.Internals;
+using Microsoft.Maui.Controls.Xaml;
 using Transmission.Manager.Common;
 using AppResources = Transmission.Manager.Resources.Strings.Resources;
 
@@ -181,8 +182,18 @@ public partial class TorrentsPage : ContentPage
         };
         TorrentsList.RefreshCommand = new Command(async () =>
         {
-            await App.Client.RefreshTorrents();
-            TorrentsList.IsRefreshing = false;
+            try
+            {
+                await App.Client.RefreshTorrents();
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert(AppResources.Error, ex.Message, AppResources.OK);
+            }
+            finally
+            {
+                TorrentsList.IsRefreshing = false;
+            }
         });
         TorrentsList.ItemTapped += TorrentsList_ItemTapped;
 
@@ -245,9 +256,7 @@ public partial class TorrentsPage : ContentPage
                 page.Elements().First(e => e.Name.LocalName == nameof(ListView)).Attributes().Remove();
 
                 var content = root.Content;
-                typeof(Microsoft.Maui.Controls.Xaml.Extensions).Assembly.GetType("Microsoft.Maui.Controls.Xaml.XamlLoader")
-                    .GetMethod("Load", [typeof(object), typeof(string), typeof(System.Reflection.Assembly), typeof(bool)])
-                    .Invoke(null, [root, page.ToString(), typeof(TorrentsPage).Assembly, false]);
+                root.LoadFromXaml(page.ToString());
                 template = ((ListView)root.Content).ItemTemplate;
                 root.Content = content;
                 NameScope.GetNameScope(root).RegisterName(nameof(MarkAllAppBarButton), root.MarkAllAppBarButton);

@@ -465,9 +465,9 @@ namespace Transmission.Manager.Views
 
                     object[] torrentIds = [torrent.Id];
 
-                    // Status 3 and 4 are treated as running, so the button pauses them; any other
-                    // status starts the torrent.
-                    if (torrent.Status is 3 or 4)
+                    // A queued, downloading or seeding torrent is treated as running, so the button
+                    // pauses it, by the rule its glyph follows; any other status starts the torrent.
+                    if (Common.TorrentSymbolConverter.IsRunning(torrent.Status))
                     {
                         await App.Client.StopTorrent(torrentIds);
                     }

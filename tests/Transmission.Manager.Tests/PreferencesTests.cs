@@ -57,6 +57,21 @@ public class PreferencesTests
     });
 
     [Fact]
+    public void StartWhenAddedIsKeptForTheTorrentsTheAppAdds() => Restoring(() =>
+    {
+        Daemon.Clear();
+        var host = TestApp.Start();
+        host.Go("PreferencesPage");
+        host.Do("set StartWhenAddedSwitch on");
+        host.Do("tap SaveButton");
+        host.Go("TorrentsPage");
+        host.Do("tap AddTorrentButton");
+        host.Do("answer Address");
+        host.Do("answer " + Daemon.Magnet("started"));
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().Single().Status != 0, 15000));
+    });
+
+    [Fact]
     public void BlocklistUpdateFetchesTheListAndShowsItsRuleCount() => Restoring(() =>
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

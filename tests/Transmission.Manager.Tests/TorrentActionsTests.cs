@@ -83,12 +83,14 @@ public class TorrentActionsTests
     [Fact]
     public void SelectionModeActsOnTheCheckedRows()
     {
-        var host = WithTorrents("a.bin", "b.bin", "c.bin");
+        // No refresh comes between: the rows show the states the buttons set.
+        var host = WithTorrents(60, "a.bin", "b.bin", "c.bin");
         host.Do("tap SelectionModeButton");
         Assert.Contains("[check TorrentCheckBox] off", host.Rows()[0]);
         host.Do("row TorrentsList 0 TorrentCheckBox");
         host.Do("row TorrentsList 2 TorrentCheckBox");
         host.Do("tap ResumeAppBarButton");
+        Assert.Equal(["\"Downloading\"", "\"Paused\"", "\"Downloading\""], host.Rows().Select(r => r.Split(" | ")[^1]));
         Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().Count(t => t.Status != 0) == 2, 15000));
         Assert.Equal(0, Daemon.Torrents().Single(t => t.Name == "b.bin").Status);
         Assert.DoesNotContain("TorrentCheckBox", host.Screen());
@@ -98,6 +100,7 @@ public class TorrentActionsTests
         host.Do("tap MarkAllAppBarButton");
         Assert.All(host.Rows(), r => Assert.Contains("[check TorrentCheckBox] on", r));
         host.Do("tap PauseAppBarButton");
+        Assert.All(host.Rows(), r => Assert.EndsWith("\"Paused\"", r));
         Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents().All(t => t.Status == 0), 15000));
 
         host.Do("tap SelectionModeButton");
@@ -125,6 +128,20 @@ public class TorrentActionsTests
         host.Do("row TorrentsList 0 StatusButton");
         Assert.EndsWith("\"Downloading\"", host.Rows()[0]);
         Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status is 3 or 4, 15000));
+        host.Do("row TorrentsList 0 StatusButton");
+        Assert.EndsWith("\"Paused\"", host.Rows()[0]);
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 0, 15000));
+    }
+
+    [Fact]
+    public void StatusButtonShowsPauseForASeedingTorrentAndPausesIt()
+    {
+        Daemon.Clear();
+        Daemon.Add(Daemon.MakeTorrent("seed.bin", 60_000, Daemon.Downloads), paused: false);
+        Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 6, 15000));
+        var host = TestApp.Start(settings: s => s.UpdateInterval = 60);
+        Assert.True(host.Until(() => host.Rows().Length == 1 && host.Rows()[0].EndsWith("\"Seeding\"")));
+        Assert.StartsWith("0: [button StatusButton] glyph U+E769", host.Rows()[0]);
         host.Do("row TorrentsList 0 StatusButton");
         Assert.EndsWith("\"Paused\"", host.Rows()[0]);
         Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 0, 15000));

@@ -83,7 +83,7 @@ public class TorrentsListTests
         var host = ListingThree();
         var expected = new Dictionary<string, string[]>
         {
-            ["Seeding"] = ["big.bin"], ["Paused"] = ["small.bin", "mid.bin"], ["Active"] = ["small.bin", "mid.bin"],
+            ["Seeding"] = ["big.bin"], ["Paused"] = ["small.bin", "mid.bin"], ["Active"] = ["big.bin"],
             ["Downloading"] = [], ["Error"] = [], ["All"] = ["big.bin", "small.bin", "mid.bin"],
         };
         foreach (var (entry, names) in expected)

@@ -186,6 +186,9 @@ namespace Transmission.Manager.Views
                 }
                 catch (Exception ex)
                 {
+                    // Polling stops here: the timer is released so that the next OnAppearing starts it again.
+                    _timer?.Dispose();
+                    _isTimerOn = false;
                     LabelMessage.Text = ex.Message;
 
                     StackLayoutNoTorrents.IsVisible = true;
@@ -225,8 +228,7 @@ namespace Transmission.Manager.Views
 
                     if (action == "File")
                     {
-                        // Errors from picking or uploading a file are swallowed here, so they
-                        // never reach the outer alert.
+                        // Errors from picking or uploading a file are shown here, as the outer alert does.
                         try
                         {
                             var customFileType = new FilePickerFileType(
@@ -252,9 +254,9 @@ namespace Transmission.Manager.Views
                                 await App.Client.AddTorrentFile(result);
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            // ignored
+                            await DisplayAlert(Strings.Resources.Error, ex.Message, Strings.Resources.OK);
                         }
                     }
                 }
@@ -459,24 +461,28 @@ namespace Transmission.Manager.Views
             {
                 if (App.Client is not null)
                 {
-                    // Holds back the polling refresh until the request finishes. If StartTorrent
-                    // or StopTorrent throws, the flag stays true and polling ticks keep skipping.
+                    // Holds back the polling refresh until the request finishes, or fails.
                     _isUpdating = true;
 
                     object[] torrentIds = [torrent.Id];
 
-                    // A queued, downloading or seeding torrent is treated as running, so the button
-                    // pauses it, by the rule its glyph follows; any other status starts the torrent.
-                    if (Common.TorrentSymbolConverter.IsRunning(torrent.Status))
+                    try
                     {
-                        await App.Client.StopTorrent(torrentIds);
+                        // A queued, downloading or seeding torrent is treated as running, so the button
+                        // pauses it, by the rule its glyph follows; any other status starts the torrent.
+                        if (Common.TorrentSymbolConverter.IsRunning(torrent.Status))
+                        {
+                            await App.Client.StopTorrent(torrentIds);
+                        }
+                        else
+                        {
+                            await App.Client.StartTorrent(torrentIds);
+                        }
                     }
-                    else
+                    finally
                     {
-                        await App.Client.StartTorrent(torrentIds);
+                        _isUpdating = false;
                     }
-
-                    _isUpdating = false;
                 }
             }
         }

@@ -43,15 +43,34 @@ public static class Daemon
         return torrent;
     }
 
-    /// <summary>Adds a .torrent to the daemon (paused unless told) and returns its id.</summary>
-    public static int Add(string torrentPath, bool paused = true) =>
-        Task.Run(() => Rpc.AddTorrent(new NewTorrent { Metainfo = Convert.ToBase64String(File.ReadAllBytes(torrentPath)), Paused = paused })).Result!.ID;
+    /// <summary>Adds a .torrent to the daemon, or the one named (paused unless told), and returns its id.</summary>
+    public static int Add(string torrentPath, bool paused = true, Client? rpc = null) =>
+        Task.Run(() => (rpc ?? Rpc).AddTorrent(new NewTorrent { Metainfo = Convert.ToBase64String(File.ReadAllBytes(torrentPath)), Paused = paused })).Result!.ID;
 
     public static Torrent Get(int id) => Torrents().Single(t => t.Id == id);
 
     public static SessionInfo Session() => Task.Run(() => Rpc.GetSession()).Result!;
 
     public static void SetSession(SessionSettings settings) => Task.Run(() => Rpc.SetSessionSettings(settings)).Wait();
+
+    private static string OwnDir => Path.Combine(Path.GetTempPath(), "tm-own");
+
+    /// <summary>A server that goes away: a daemon of the test's own on 127.0.0.1:9691, made anew.</summary>
+    public static Client OwnDaemon()
+    {
+        Gone(true);
+        if (Directory.Exists(OwnDir)) Directory.Delete(OwnDir, true);
+        Gone(false);
+        return new Client("http://127.0.0.1:9691/transmission/rpc", "", "", false);
+    }
+
+    /// <summary>Stops the test's own daemon, or starts it again, with .ci/daemon.</summary>
+    public static void Gone(bool gone)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, ".ci", "daemon"))) root = Path.GetDirectoryName(root)!;
+        System.Diagnostics.Process.Start(Path.Combine(root, ".ci", "daemon"), gone ? ["stop", OwnDir] : ["start", OwnDir, "9691"])!.WaitForExit();
+    }
 
     public static string Magnet(string name) =>
         "magnet:?xt=urn:btih:" + Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(name))) + "&dn=" + name;
@@ -73,6 +92,16 @@ public static class TestApp
         appSettings.UpdateInterval = 1;
         settings?.Invoke(appSettings);
         return new Host(MauiProgram.CreateMauiApp, preferences);
+    }
+
+    /// <summary>Starts the app on the test's own daemon, a server that can go away, once it lists one torrent there.</summary>
+    public static Host StartOnOwnDaemon(out Client own)
+    {
+        own = Daemon.OwnDaemon();
+        Daemon.Add(Daemon.MakeTorrent("own.bin", 10_000), rpc: own);
+        var host = Start(settings: s => s.ServerSet(new Server { Name = "local", Address = "127.0.0.1", Port = 9691, Active = true }));
+        Assert.True(host.Until(() => host.Rows().Length == 1));
+        return host;
     }
 
     /// <summary>Runs the app until the condition holds (replies arrive, the timer ticks), at most 15 s.</summary>

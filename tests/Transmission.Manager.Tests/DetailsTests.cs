@@ -93,6 +93,8 @@ public class DetailsTests
         Assert.Contains("\"Error\" | \"None\"", screen);
         Assert.Contains("\"10.77.0.2\"", screen);
         Assert.Contains($"\"Tier 1: {trackerUrl.TrimEnd('/')}\" | \"Last announce: ", screen);
+        // The next announce is the daemon's next one, far off, not the last one again.
+        Assert.DoesNotContain("Last announce: " + System.Text.RegularExpressions.Regex.Match(screen, "Next announce: ([^\"]+)\"").Groups[1].Value, screen);
         Assert.Contains($"\"{name}\" | [progress", screen);
 
         host.Do("row FilesView 0 PriorityHighButton");

@@ -52,6 +52,12 @@ public class TorrentActionsTests
         host.Do("tap AddTorrentButton");
         host.Do("answer File");
         Assert.True(host.Until(() => host.Names().SequenceEqual(["picked.bin"])));
+        // A picked file that cannot be read is told, not dropped.
+        host.Do("pick " + Path.Combine(Path.GetTempPath(), "tm-data", "missing.torrent"));
+        host.Do("tap AddTorrentButton");
+        host.Do("answer File");
+        Assert.Contains("[alert] Error / Could not find file", host.Screen());
+        host.Do("answer OK");
 
         var bytes = File.ReadAllBytes(Daemon.MakeTorrent("opened.bin", 30_000));
         Assert.True(host.Await(App.Client.AddTorrentFileAndroid(new MemoryStream(bytes))));
@@ -131,6 +137,21 @@ public class TorrentActionsTests
         host.Do("row TorrentsList 0 StatusButton");
         Assert.EndsWith("\"Paused\"", host.Rows()[0]);
         Assert.True(SpinWait.SpinUntil(() => Daemon.Torrents()[0].Status == 0, 15000));
+    }
+
+    [Fact]
+    public void AStatusButtonTapWhileTheServerIsGoneLetsTheListPollAgain()
+    {
+        var host = TestApp.StartOnOwnDaemon(out var own);
+        Daemon.Gone(true);
+        host.Do("row TorrentsList 0 StatusButton");
+        Daemon.Gone(false);
+        host.Go("StatisticsPage");
+        host.Go("TorrentsPage");
+        Assert.True(host.Until(() => host.Rows().Length == 1));
+        Daemon.Add(Daemon.MakeTorrent("two.bin", 10_000), rpc: own);
+        Assert.True(host.Until(() => host.Rows().Length == 2));
+        Daemon.Gone(true);
     }
 
     [Fact]

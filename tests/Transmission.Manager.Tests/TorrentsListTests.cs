@@ -48,6 +48,20 @@ public class TorrentsListTests
     }
 
     [Fact]
+    public void AfterTheServerWasGoneTheListPollsAgainOnReturn()
+    {
+        var host = TestApp.StartOnOwnDaemon(out var own);
+        Daemon.Gone(true);
+        Assert.True(host.Until(() => host.Screen().Contains("LabelMessage \"Connection refused")));
+        Daemon.Gone(false);
+        host.Go("StatisticsPage");
+        host.Go("TorrentsPage");
+        Daemon.Add(Daemon.MakeTorrent("back.bin", 10_000), rpc: own);
+        Assert.True(host.Until(() => host.Names().Order().SequenceEqual(["back.bin", "own.bin"])));
+        Daemon.Gone(true);
+    }
+
+    [Fact]
     public void SortByEachEntryAndReverseAreKeptAcrossARestart()
     {
         var host = ListingThree();

@@ -54,6 +54,7 @@ public static class Daemon
     public static void SetSession(SessionSettings settings) => Task.Run(() => Rpc.SetSessionSettings(settings)).Wait();
 
     private static string OwnDir => Path.Combine(Path.GetTempPath(), "tm-own");
+    public const int OwnPort = 9691;
 
     /// <summary>A server that goes away: a daemon of the test's own on 127.0.0.1:9691, made anew.</summary>
     public static Client OwnDaemon()
@@ -61,7 +62,7 @@ public static class Daemon
         Gone(true);
         if (Directory.Exists(OwnDir)) Directory.Delete(OwnDir, true);
         Gone(false);
-        return new Client("http://127.0.0.1:9691/transmission/rpc", "", "", false);
+        return new Client($"http://127.0.0.1:{OwnPort}/transmission/rpc", "", "", false);
     }
 
     /// <summary>Stops the test's own daemon, or starts it again, with .ci/daemon.</summary>
@@ -69,7 +70,7 @@ public static class Daemon
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, ".ci", "daemon"))) root = Path.GetDirectoryName(root)!;
-        System.Diagnostics.Process.Start(Path.Combine(root, ".ci", "daemon"), gone ? ["stop", OwnDir] : ["start", OwnDir, "9691"])!.WaitForExit();
+        System.Diagnostics.Process.Start(Path.Combine(root, ".ci", "daemon"), gone ? ["stop", OwnDir] : ["start", OwnDir, OwnPort.ToString()])!.WaitForExit();
     }
 
     public static string Magnet(string name) =>
@@ -99,7 +100,7 @@ public static class TestApp
     {
         own = Daemon.OwnDaemon();
         Daemon.Add(Daemon.MakeTorrent("own.bin", 10_000), rpc: own);
-        var host = Start(settings: s => s.ServerSet(new Server { Name = "local", Address = "127.0.0.1", Port = 9691, Active = true }));
+        var host = Start(settings: s => s.ServerSet(new Server { Name = "local", Address = "127.0.0.1", Port = Daemon.OwnPort, Active = true }));
         Assert.True(host.Until(() => host.Rows().Length == 1));
         return host;
     }

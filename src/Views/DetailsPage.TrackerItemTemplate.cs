@@ -6,7 +6,7 @@ namespace Transmission.Manager.Views;
 public partial class DetailsPage : ContentPage
 {
     /// <summary>Builds the view shown for each tracker of the torrent.</summary>
-    private sealed partial class r
+    private sealed partial class TrackerItemTemplate
     {
         /// <summary>Data template implementation.</summary>
         internal object LoadDataTemplate()

@@ -27,7 +27,7 @@ public partial class DetailsPage : ContentPage
         var content = (Layout)Content;
         content.Insert(0, new CollectionView { ItemsSource = Information, IsGrouped = true, GroupHeaderTemplate = CreateKeyLabelTemplate(), ItemTemplate = CreateFieldValueTemplate() });
         content.Insert(1, new CollectionView { ItemsSource = Peers, ItemTemplate = new DataTemplate(new PeerItemTemplate { parentValues = [this] }.LoadDataTemplate) });
-        content.Insert(2, new CollectionView { ItemsSource = Trackers, ItemTemplate = new DataTemplate(new r().LoadDataTemplate) });
+        content.Insert(2, new CollectionView { ItemsSource = Trackers, ItemTemplate = new DataTemplate(new TrackerItemTemplate().LoadDataTemplate) });
 
         BindingContext = this;
     }

@@ -10,7 +10,6 @@ public partial class TorrentsPage : ContentPage
 {
     private const string IconFontFamily = "SegoeFluentIcons";
 
-    private TorrentsPage @this;
     private Label LabelMessage;
     private StackLayout StackLayoutNoTorrents;
     private Picker SortPicker;
@@ -38,7 +37,6 @@ public partial class TorrentsPage : ContentPage
     /// </summary>
     private void InitializeComponent()
     {
-        @this = this;
         Title = AppResources.Torrents;
 
         var speedLimitConverter = new SpeedLimitConverter();

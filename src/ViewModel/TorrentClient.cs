@@ -229,8 +229,8 @@ public class TorrentClient
 
                 if (allTorrentsObjects != null)
                 {
-                    // Every branch is the same except for the Where predicate. Status 0 is treated
-                    // as paused, 4 as downloading and 6 as seeding, and Active combines 4 and 6.
+                    // Every branch is the same except for the Where predicate. Stopped is treated
+                    // as paused, and Active combines Downloading and Seeding.
                     // Finished uses the server's IsFinished flag, and Error takes any nonzero
                     // error code. An unlisted FilterMode falls through and returns the empty
                     // array.
@@ -261,14 +261,14 @@ public class TorrentClient
                             if (!SortOrderReverse)
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 4 || x.Status == 6).OrderBy(x =>
+                                        .Where(x => x.Status == (int)TorrentStatus.Downloading || x.Status == (int)TorrentStatus.Seeding).OrderBy(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 4 || x.Status == 6).OrderByDescending(x =>
+                                        .Where(x => x.Status == (int)TorrentStatus.Downloading || x.Status == (int)TorrentStatus.Seeding).OrderByDescending(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
@@ -278,14 +278,14 @@ public class TorrentClient
                             if (!SortOrderReverse)
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 4).OrderBy(x =>
+                                        .Where(x => x.Status == (int)TorrentStatus.Downloading).OrderBy(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 4).OrderByDescending(x =>
+                                        .Where(x => x.Status == (int)TorrentStatus.Downloading).OrderByDescending(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
@@ -295,14 +295,14 @@ public class TorrentClient
                             if (!SortOrderReverse)
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 6).OrderBy(x =>
+                                        .Where(x => x.Status == (int)TorrentStatus.Seeding).OrderBy(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 6).OrderByDescending(x =>
+                                        .Where(x => x.Status == (int)TorrentStatus.Seeding).OrderByDescending(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
@@ -312,14 +312,14 @@ public class TorrentClient
                             if (!SortOrderReverse)
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 0).OrderBy(x =>
+                                        .Where(x => x.Status == (int)TorrentStatus.Stopped).OrderBy(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
                             else
                             {
                                 torrents = allTorrentsObjects.Torrents
-                                        .Where(x => x.Status == 0).OrderByDescending(x =>
+                                        .Where(x => x.Status == (int)TorrentStatus.Stopped).OrderByDescending(x =>
                                             x.GetType().GetProperty(SortingMode.ToString(), SortPropertyFlags)?.GetValue(x, null))
                                         .ToArray() ?? Array.Empty<Torrent>();
                             }
@@ -555,7 +555,7 @@ public class TorrentClient
                             // Check if a torrent finalized to display a notification
                             // Don't display a notification twice
                             // --------------------------------------------------------------
-                            if (torrent.Status != 6 && updatedTorrent.Status == 6 &&
+                            if (torrent.Status != (int)TorrentStatus.Seeding && updatedTorrent.Status == (int)TorrentStatus.Seeding &&
                                 !NotifiedTorrentIDs.Contains(torrent.Id) && Settings.NotificationsEnabled)
                             {
                                 var notification = new NotificationRequest

@@ -673,9 +673,9 @@ namespace Transmission.Manager.Views
                     var verifyResult = await App.Client.TorrentVerify(torrentIds);
                     if (verifyResult && torrentToUpdate is not null)
                     {
-                        // Status 1 is set locally so the row changes right away without waiting
+                        // QueuedToCheckFiles is set locally so the row changes right away without waiting
                         // for the next refresh.
-                        torrentToUpdate.Status = 1;
+                        torrentToUpdate.Status = (int)TorrentStatus.QueuedToCheckFiles;
                         App.Client.UpdateTorrent(indexTorrent, torrentToUpdate);
                     }
                 }

@@ -59,7 +59,7 @@ namespace Transmission.Manager.Helpers {
                         // keys are skipped.
                         string k = (string)(key.GetValue(item) ?? "");
                         if (!string.IsNullOrEmpty(k)) {
-                            keys.Add(k.ToString());
+                            keys.Add(k);
                         }
                     }
                 }

@@ -21,7 +21,7 @@ public partial class SettingsPage : ContentPage
         InitializeComponent();
 
         // Display the current app version in the label.
-        VersionLabel.Text = Transmission.Manager.Resources.Strings.Resources.Version + ": " + VersionTracking.CurrentVersion.ToString();
+        VersionLabel.Text = Transmission.Manager.Resources.Strings.Resources.Version + ": " + VersionTracking.CurrentVersion;
 
         // The "System" entry stays first, and its empty code is what gets saved and later matched
         // against the stored setting.

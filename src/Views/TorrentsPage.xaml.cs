@@ -547,7 +547,7 @@ namespace Transmission.Manager.Views
                     // follows the server queue until the next refresh.
                     if (queueResult is true)
                     {
-                        int oldIndex = App.Client.Torrents.IndexOf((TorrentInfoCompact)torrent);
+                        int oldIndex = App.Client.Torrents.IndexOf(torrent);
                         App.Client.Torrents.Move(oldIndex, 0);
                     }
                 }
@@ -567,7 +567,7 @@ namespace Transmission.Manager.Views
                     var queueResult = await App.Client.TorrentQueueMoveUp(torrentIds);
                     if (queueResult is true)
                     {
-                        int oldIndex = App.Client.Torrents.IndexOf((TorrentInfoCompact)torrent);
+                        int oldIndex = App.Client.Torrents.IndexOf(torrent);
                         // A torrent already at index 0 is left in place; the check also covers
                         // IndexOf returning -1 when the item is not in the list.
                         if (oldIndex > 0)
@@ -592,7 +592,7 @@ namespace Transmission.Manager.Views
                     var queueResult = await App.Client.TorrentQueueMoveDown(torrentIds);
                     if (queueResult is true)
                     {
-                        int oldIndex = App.Client.Torrents.IndexOf((TorrentInfoCompact)torrent);
+                        int oldIndex = App.Client.Torrents.IndexOf(torrent);
 
                         // Does not move the last item past the end of the list.
                         if (oldIndex + 1 < App.Client.Torrents.Count)
@@ -617,7 +617,7 @@ namespace Transmission.Manager.Views
                     var queueResult = await App.Client.TorrentQueueMoveBottom(torrentIds);
                     if (queueResult is true)
                     {
-                        int oldIndex = App.Client.Torrents.IndexOf((TorrentInfoCompact)torrent);
+                        int oldIndex = App.Client.Torrents.IndexOf(torrent);
                         App.Client.Torrents.Move(oldIndex, App.Client.Torrents.Count - 1);
                     }
                 }

@@ -694,9 +694,9 @@ public class TorrentClient
     {
         if (Client != null)
         {
-            var a = await Client.StartAllTorrents();
+            var result = await Client.StartAllTorrents();
             // Any reply whose text is non-empty counts as success.
-            if (!string.IsNullOrEmpty(a.ToString()))
+            if (!string.IsNullOrEmpty(result.ToString()))
             {
                 return true;
             }
@@ -710,8 +710,8 @@ public class TorrentClient
     {
         if (Client != null)
         {
-            var a = await Client.StopAllTorrents();
-            if (!string.IsNullOrEmpty(a.ToString()))
+            var result = await Client.StopAllTorrents();
+            if (!string.IsNullOrEmpty(result.ToString()))
             {
                 return true;
             }

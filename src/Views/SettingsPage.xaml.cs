@@ -203,11 +203,11 @@ public partial class SettingsPage : ContentPage
                     System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo(language.Code);
                     System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo(language.Code);
 
-                    var window = Application.Current as App;
+                    var app = Application.Current as App;
                     // Replacing MainPage with a new AppShell rebuilds every page, so the localized
                     // strings are read again in the new culture. The swap is dispatched so it runs
                     // after this event handler returns.
-                    window.MainPage.Dispatcher.Dispatch(() => { window.MainPage = new AppShell(); });
+                    app.MainPage.Dispatcher.Dispatch(() => { app.MainPage = new AppShell(); });
                 }
         }
         catch (Exception ex)

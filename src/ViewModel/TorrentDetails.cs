@@ -25,7 +25,7 @@ namespace Transmission.Manager.ViewModel
         public List<TwoLinesGroup> Information()
         {
             // Activity Information & Torrent Details
-            List<TwoLinesGroup> Data =
+            return
             [
                 new TwoLinesGroup(Resources.Strings.Resources.Activity, Resources.Strings.Resources.Have, Functions.HumanReadableSize(Torrent.HaveValid) + " " + Resources.Strings.Resources.Of.ToLower() + " " + Functions.HumanReadableSize(Torrent.TotalSize) + " (" + (Torrent.PercentDone * 100).ToString("N") + "%)" + (Torrent.HaveUnchecked != 0 ? ", " + Functions.HumanReadableSize(Torrent.HaveUnchecked) + " " + Resources.Strings.Resources.Unverified : "")),
                 new TwoLinesGroup(Resources.Strings.Resources.Activity, Resources.Strings.Resources.Availability, (Torrent.DesiredAvailable == 0 ? (Torrent.PercentDone * 100).ToString("N") : ((double)Torrent.DesiredAvailable / Torrent.LeftUntilDone * 100).ToString("N")) + "%"),
@@ -43,7 +43,6 @@ namespace Transmission.Manager.ViewModel
                 new TwoLinesGroup(Resources.Strings.Resources.Details, Resources.Strings.Resources.Origin, string.IsNullOrEmpty(Torrent.Creator) ? Resources.Strings.Resources.Unknown : Torrent.Creator),
                 new TwoLinesGroup(Resources.Strings.Resources.Details, Resources.Strings.Resources.Comment, string.IsNullOrEmpty(Torrent.Comment) ? Resources.Strings.Resources.None : Torrent.Comment)
             ];
-            return Data;
         }
 
         public ObservableCollection<PeerCompact> Peers(ObservableCollection<PeerCompact> peers)
